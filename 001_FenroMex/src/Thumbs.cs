@@ -167,7 +167,9 @@ namespace FenroMex
 			// The list size drops to 0 before the images are disposed so the control never asks
 			// for an item whose image is gone.
 			this.VirtualListSize = 0;
-			base.Clear();
+			// Mono's ListView throws on Items.Clear in virtual mode; at size 0 there is nothing to clear.
+			if (!this.VirtualMode)
+				base.Clear();
 			this._ThumbList.Clear();
 			for (int i = 0; i < _ImageList.Images.Count; i++)
 				_ImageList.Images[i].Dispose();
@@ -308,6 +310,10 @@ namespace FenroMex
 		/// </returns>
 		private bool NewThumb(Content content, Content newContent, Bitmap bmp)
 		{
+			// The image list is filled on the UI thread: Mono's ImageList mixes up indices when the
+			// generator thread adds while the UI thread reads it.
+			if (this.InvokeRequired)
+				return (bool)this.Invoke(new ThumbsImage.OnNewThumbDelegate(this.NewThumb), new object[] { content, newContent, bmp });
 			if (newContent == null)
 			{
 				// A thumbnail may belong to the given content or to a new Content the generator
@@ -549,8 +555,9 @@ namespace FenroMex
 			this.SelectedIndices.Clear();
 			ListViewItem item = this.Items[idx];
 
-			// This will make sure the item is visible in the viewport
-			item.EnsureVisible();
+			// This will make sure the item is visible in the viewport (the list's call: Mono's virtual
+			// item does not scroll)
+			this.EnsureVisible(idx);
 			item.Selected = true;
 			item.Focused = true;
 
@@ -594,7 +601,7 @@ namespace FenroMex
 			{
 				var item = this.Items[this.SelectedThumbIdx];
 				if (item != null)
-					item.EnsureVisible();
+					this.EnsureVisible(this.SelectedThumbIdx);
 			}
 		}
 

@@ -347,6 +347,21 @@ namespace FenroMex.Services
                                                 }
                                             }
 
+                                            if (!bDone)
+                                            {
+                                                prefix = "evvedex";
+                                                encoding = "";
+
+                                                namespaceManager = new XmlNamespaceManager(xmlDoc.CreateNavigator().NameTable);
+                                                namespaceManager.AddNamespace(prefix, "http://eDokumenti.banka_torreria.si/TaltaDex");
+                                                nodesViz = xmlDoc.DocumentElement.SelectNodes(string.Format("/{0}:TaltaDex/{0}:Vsebina/{0}:Vizualizacija", prefix), namespaceManager);
+                                                if (nodesViz != null && nodesViz.Count > 0)
+                                                {
+                                                    bDone = true;
+                                                    encoding = "Base64";
+                                                }
+                                            }
+
                                             if (bDone && nodesViz != null && nodesViz.Count > 0)
                                             {
                                                 if (!string.IsNullOrEmpty(prefix)) prefix += ":";

@@ -1,0 +1,152 @@
+// Stand-in for LEADTOOLS' codecs (namespace Leadtools.Codecs): load, save and page count of BMP,
+// JPEG (codec CMP), GIF, PNG and multi-page TIFF through System.Drawing. Files are opened through
+// managed streams only, so MONO_IOMAP maps Windows-style paths.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+
+namespace Leadtools.Codecs
+{
+    public enum CodecsLoadByteOrder { BgrOrGray }
+    public enum CodecsSavePageMode { Append, Insert, Overwrite }
+
+    public class CodecsLoadOptions { public bool AllocateImage { get; set; } }
+    public class CodecsOptions { public CodecsLoadOptions Load { get; } = new CodecsLoadOptions(); }
+
+    public class CodecsCodecInformation
+    {
+        public bool IsPresent { get; set; }
+        public string ExtensionList { get; set; }
+    }
+
+    public class CodecsImageInfo : IDisposable
+    {
+        public int TotalPages { get; set; }
+        public void Dispose() { }
+    }
+
+    public class RasterCodecs : IDisposable
+    {
+        public static void Startup() { }
+        public static void Shutdown() { }
+
+        public CodecsOptions Options { get; } = new CodecsOptions();
+
+        /// <summary>The codecs there are, by name, with their extensions.</summary>
+        public CodecsCodecInformation GetCodecInformation(string codec)
+        {
+            switch (codec)
+            {
+                case "BMP": return new CodecsCodecInformation { IsPresent = true, ExtensionList = "BMP" };
+                case "CMP": return new CodecsCodecInformation { IsPresent = true, ExtensionList = "JPG,JPEG,JPE,JFIF" };
+                case "GIF": return new CodecsCodecInformation { IsPresent = true, ExtensionList = "GIF" };
+                case "PNG": return new CodecsCodecInformation { IsPresent = true, ExtensionList = "PNG" };
+                case "TIF": return new CodecsCodecInformation { IsPresent = true, ExtensionList = "TIF,TIFF" };
+                default: return new CodecsCodecInformation { IsPresent = false };
+            }
+        }
+
+        public CodecsImageInfo GetInformation(string fileName, bool totalPages)
+        {
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName))))
+                return new CodecsImageInfo { TotalPages = PageCount(img) };
+        }
+
+        /// <summary>Loads page firstPage (1-based) of the file; the other arguments are not used.</summary>
+        public RasterImage Load(string fileName, int bitsPerPixel, CodecsLoadByteOrder order, int firstPage, int lastPage)
+        {
+            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName))))
+            {
+                if (firstPage < 1 || firstPage > PageCount(img)) throw new ArgumentOutOfRangeException("firstPage");
+                if (firstPage > 1) img.SelectActiveFrame(FrameDimension.Page, firstPage - 1);
+                RasterImageFormat format = RasterImageFormat.Unknown;
+                if (img.RawFormat.Guid == ImageFormat.Bmp.Guid) format = RasterImageFormat.Bmp;
+                else if (img.RawFormat.Guid == ImageFormat.Gif.Guid) format = RasterImageFormat.Gif;
+                else if (img.RawFormat.Guid == ImageFormat.Jpeg.Guid) format = RasterImageFormat.Jpeg;
+                else if (img.RawFormat.Guid == ImageFormat.Png.Guid) format = RasterImageFormat.Png;
+                else if (img.RawFormat.Guid == ImageFormat.Tiff.Guid) format = TiffTag(img, 259) == 4 ? RasterImageFormat.CcittGroup4 : RasterImageFormat.Tif;
+                // libgdiplus hands TIFF pages out as 32-bit; the depth is then read from the TIFF tags.
+                int bpp = Image.GetPixelFormatSize(img.PixelFormat);
+                if (format == RasterImageFormat.Tif || format == RasterImageFormat.CcittGroup4)
+                    bpp = Math.Max(1, TiffTag(img, 258)) * Math.Max(1, TiffTag(img, 277));
+                Bitmap bitmap = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppArgb);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                    g.DrawImage(img, 0, 0, img.Width, img.Height);
+                return new RasterImage(bitmap, format, bpp);
+            }
+        }
+
+        /// <summary>
+        /// Writes the image in the given format (CcittGroup4: a 1-bit TIFF with CCITT G4 compression).
+        /// Pages already in the file are not kept: the only caller deletes the file first.
+        /// </summary>
+        public void Save(RasterImage image, string fileName, RasterImageFormat format, int bitsPerPixel, int firstPage, int lastPage, int firstSavePageNumber, CodecsSavePageMode pageMode)
+        {
+            using (FileStream stream = File.Create(fileName))
+            {
+                switch (format)
+                {
+                    case RasterImageFormat.Bmp: image.Bitmap.Save(stream, ImageFormat.Bmp); break;
+                    case RasterImageFormat.Gif: image.Bitmap.Save(stream, ImageFormat.Gif); break;
+                    case RasterImageFormat.Jpeg: image.Bitmap.Save(stream, ImageFormat.Jpeg); break;
+                    case RasterImageFormat.Png: image.Bitmap.Save(stream, ImageFormat.Png); break;
+                    case RasterImageFormat.Tif: image.Bitmap.Save(stream, ImageFormat.Tiff); break;
+                    case RasterImageFormat.CcittGroup4: SaveG4(image.Bitmap, stream); break;
+                    default: throw new NotSupportedException(format.ToString());
+                }
+            }
+        }
+
+        public void Dispose() { }
+
+        private static int PageCount(Image img)
+        {
+            return img.FrameDimensionsList.Contains(FrameDimension.Page.Guid) ? img.GetFrameCount(FrameDimension.Page) : 1;
+        }
+
+        private static int TiffTag(Image img, int id)
+        {
+            PropertyItem item = img.PropertyItems.FirstOrDefault(i => i.Id == id);
+            if (item == null || item.Value.Length < 2) return 0;
+            return BitConverter.ToUInt16(item.Value, 0);
+        }
+
+        // libgdiplus writes neither 1-bit nor CCITT TIFFs, so G4 pages go through libtiff (which
+        // libgdiplus itself reads TIFFs with), on a duplicate of the stream's file descriptor.
+        [DllImport("libc")] private static extern int dup(int fd);
+        [DllImport("libtiff.so.6")] private static extern IntPtr TIFFFdOpen(int fd, string name, string mode);
+        [DllImport("libtiff.so.6")] private static extern int TIFFSetField(IntPtr tif, uint tag, int value);
+        [DllImport("libtiff.so.6")] private static extern int TIFFWriteScanline(IntPtr tif, byte[] buf, uint row, ushort sample);
+        [DllImport("libtiff.so.6")] private static extern void TIFFClose(IntPtr tif);
+
+        /// <summary>A 1-bit (dark pixels black, min-is-white) TIFF page with CCITT G4 compression.</summary>
+        private static void SaveG4(Bitmap source, FileStream stream)
+        {
+            int w = source.Width, h = source.Height;
+            BitmapData data = source.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            byte[] argb = new byte[data.Stride * h];
+            Marshal.Copy(data.Scan0, argb, 0, argb.Length);
+            source.UnlockBits(data);
+            IntPtr tif = TIFFFdOpen(dup(stream.SafeFileHandle.DangerousGetHandle().ToInt32()), "G4", "w");
+            if (tif == IntPtr.Zero) throw new IOException("TIFFFdOpen");
+            // ImageWidth, ImageLength, BitsPerSample, SamplesPerPixel, Compression (4: G4), Photometric (0: min-is-white), RowsPerStrip
+            int[,] tags = { { 256, w }, { 257, h }, { 258, 1 }, { 277, 1 }, { 259, 4 }, { 262, 0 }, { 278, h } };
+            for (int i = 0; i < tags.GetLength(0); i++) TIFFSetField(tif, (uint)tags[i, 0], tags[i, 1]);
+            byte[] row = new byte[(w + 7) / 8];
+            for (int y = 0; y < h; y++)
+            {
+                Array.Clear(row, 0, row.Length);
+                for (int x = 0; x < w; x++)
+                {
+                    int i = y * data.Stride + x * 4;
+                    if (argb[i] + argb[i + 1] + argb[i + 2] < 384) row[x / 8] |= (byte)(0x80 >> (x % 8));
+                }
+                TIFFWriteScanline(tif, row, (uint)y, 0);
+            }
+            TIFFClose(tif);
+        }
+    }
+}
