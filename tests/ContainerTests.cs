@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace FenroMex.Tests
@@ -37,39 +33,8 @@ namespace FenroMex.Tests
         private string WriteZip(string name, params (string Name, object Data)[] entries)
         {
             string file = Path.Combine(dir, name);
-            using (ZipArchive zip = new ZipArchive(File.Create(file), ZipArchiveMode.Create))
-                foreach (var e in entries)
-                    using (Stream s = zip.CreateEntry(e.Name).Open())
-                    {
-                        byte[] data = e.Data as byte[] ?? Encoding.ASCII.GetBytes((string)e.Data);
-                        s.Write(data, 0, data.Length);
-                    }
+            File.WriteAllBytes(file, TestFiles.Zip(entries));
             return file;
-        }
-
-        // An uncompressed 8x8 grey TIFF of the given pages, written by hand (libgdiplus cannot add frames).
-        private static byte[] MakeTiff(int pages)
-        {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            w.Write(new byte[] { 0x49, 0x49, 42, 0 });
-            w.Write(8);
-            for (int i = 0; i < pages; i++)
-            {
-                int data = (int)ms.Position + 2 + 9 * 12 + 4;
-                w.Write((short)9);
-                foreach (int[] e in new[] { new[] { 256, 3, 8 }, new[] { 257, 3, 8 }, new[] { 258, 3, 8 }, new[] { 259, 3, 1 }, new[] { 262, 3, 1 },
-                    new[] { 273, 4, data }, new[] { 277, 3, 1 }, new[] { 278, 3, 8 }, new[] { 279, 4, 64 } })
-                {
-                    w.Write((short)e[0]);
-                    w.Write((short)e[1]);
-                    w.Write(1);
-                    w.Write(e[2]);
-                }
-                w.Write(i == pages - 1 ? 0 : data + 64);
-                w.Write(Enumerable.Repeat((byte)(i * 100), 64).ToArray());
-            }
-            return ms.ToArray();
         }
 
         private static string B64(string s)
@@ -89,7 +54,7 @@ namespace FenroMex.Tests
                 Content root = new Content(Write("list.evvedex", "near.txt\r\n" + full + "\r\n-print\r\n"), null);
                 List<string> commands = new List<string>();
 
-                PdfTests.Process(root, commands);
+                TestFiles.Process(root, commands);
 
                 Assert.Equal(new[] { Path.Combine(dir, "near.txt"), full, "-print" }, root.Children.Select(c => c.URL));
                 Assert.Equal(Path.Combine(dir, "near.txt"), root.Children[0].Filename);
@@ -108,21 +73,21 @@ namespace FenroMex.Tests
         {
             Content listed = new Content(WriteZip("listed.cab", ("a.txt", "a"), ("b.txt", "b"),
                 ("_EvveDexList.EvveDex", "b.txt\r\n_EvveDexList.EvveDex\r\na.txt\r\n")), null);
-            PdfTests.Process(listed);
+            TestFiles.Process(listed);
             Assert.Equal(new[] { "b", "a" }, listed.Children.Select(c => File.ReadAllText(c.Filename)));
             Assert.True(listed.HideThumb);
 
             Content plain = new Content(WriteZip("plain.cab", ("a.txt", "a"), ("sub/b.txt", "b")), null);
-            PdfTests.Process(plain);
+            TestFiles.Process(plain);
             Assert.Equal(new[] { "a", "b" }, plain.Children.Select(c => File.ReadAllText(c.Filename)));
         }
 
         [Fact]
         public void ZipGivesEveryFileAndATiffInsideIsSplitIntoPages()
         {
-            Content root = new Content(WriteZip("pack.zip", ("scan.tif", MakeTiff(3)), ("note.txt", "n")), null);
+            Content root = new Content(WriteZip("pack.zip", ("scan.tif", TestFiles.Tiff((8, 8, 0), (8, 8, 100), (8, 8, 200))), ("note.txt", "n")), null);
 
-            List<Content> raised = PdfTests.Process(root);
+            List<Content> raised = TestFiles.Process(root);
 
             Assert.Equal(2, root.Children.Count);
             Content tiff = root.Children[0];
@@ -142,38 +107,19 @@ namespace FenroMex.Tests
             Content embedded = new Content(Write("embedded.xml", "<?xml version=\"1.0\"?><?xml-stylesheet type=\"text/xsl\" href=\"#view\"?>" +
                 "<doc><name>Ana</name>" + string.Format(xsl, " id=\"view\"") + "</doc>"), null);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HttpListener http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            http.Start();
-            new Thread(() =>
+            string url;
+            Content remote;
+            using (TestFiles.Serve(c =>
             {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext ctx = http.GetContext();
-                        byte[] body = Encoding.UTF8.GetBytes(string.Format(xsl, ""));
-                        ctx.Response.ContentType = "text/xsl";
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                }
-                catch { }
-            }) { IsBackground = true }.Start();
-            Content remote = new Content(Write("remote.xml", "<?xml version=\"1.0\"?><?xml-stylesheet type=\"text/xsl\" href=\"http://127.0.0.1:" + port + "/view.xsl\"?>" +
-                "<doc><name>Bor</name></doc>"), null);
-            try
+                byte[] body = Encoding.UTF8.GetBytes(string.Format(xsl, ""));
+                c.Response.ContentType = "text/xsl";
+                c.Response.OutputStream.Write(body, 0, body.Length);
+            }, out url))
             {
-                PdfTests.Process(embedded);
-                PdfTests.Process(remote);
-            }
-            finally
-            {
-                http.Close();
+                remote = new Content(Write("remote.xml", "<?xml version=\"1.0\"?><?xml-stylesheet type=\"text/xsl\" href=\"" + url + "view.xsl\"?>" +
+                    "<doc><name>Bor</name></doc>"), null);
+                TestFiles.Process(embedded);
+                TestFiles.Process(remote);
             }
 
             Assert.Contains("Hello Ana", File.ReadAllText(embedded.Children.Single().Filename));
@@ -185,7 +131,7 @@ namespace FenroMex.Tests
         public void XmlVisualizationsOfEveryDialectBecomeChildren()
         {
             Content viz = new Content(Write("viz.xml", "<doc><Visualizations><V><Content MimeType=\"application/pdf\">" +
-                Convert.ToBase64String(PdfTests.MakePdf(false)) + "</Content></V></Visualizations></doc>"), null);
+                Convert.ToBase64String(TestFiles.Pdf(false)) + "</Content></V></Visualizations></doc>"), null);
             Content bke = new Content(Write("bke.xml", "<BKeDoc xmlns=\"http://eDokumenti.mellarel.si/BKeDoc\"><Vsebina><Vizualizacija>" +
                 "<Content MimeType=\"text/plain\">" + B64("bke text") + "</Content></Vizualizacija></Vsebina></BKeDoc>"), null);
             // TaltaDex: Base64 unless Format says otherwise; text/xsl is applied to the document itself
@@ -196,9 +142,9 @@ namespace FenroMex.Tests
                 "<Vizualizacija><Content MimeType=\"text/xsl\">" + B64(styled) + "</Content></Vizualizacija>" +
                 "<Vizualizacija><Content MimeType=\"text/plain\" Format=\"Text\">plain talta</Content></Vizualizacija></Vsebina></TaltaDex>"), null);
 
-            PdfTests.Process(viz);
-            PdfTests.Process(bke);
-            PdfTests.Process(talta);
+            TestFiles.Process(viz);
+            TestFiles.Process(bke);
+            TestFiles.Process(talta);
 
             Content pdf = viz.Children.Single();
             Assert.Equal(ContentTypeEnum.Pdf, pdf.ContentTypeInfo);
@@ -218,7 +164,7 @@ namespace FenroMex.Tests
             Func<int> logged = () => File.Exists(Log.Filename) ? File.ReadAllText(Log.Filename).Split(new[] { "Process: EXCEPTION" }, StringSplitOptions.None).Length : 1;
             int before = logged();
 
-            List<Content> raised = PdfTests.Process(root);
+            List<Content> raised = TestFiles.Process(root);
 
             Assert.All(root.Children, c => Assert.Contains(c, raised));
             Assert.Empty(root.Children[0].Children);

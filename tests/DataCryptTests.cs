@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
-using FenroMex.Services;
 using Xunit;
 
 namespace FenroMex.Tests
@@ -75,22 +73,6 @@ namespace FenroMex.Tests
             return file;
         }
 
-        static Content Process(string file)
-        {
-            Downloader downloader = new Downloader(null);
-            ContentProcessor processor = new ContentProcessor(downloader);
-            Content root = new Content(file, null);
-            ManualResetEvent raised = new ManualResetEvent(false);
-            downloader.OnDownloadFileEvent += c => { if (c == root) raised.Set(); };
-            processor.Process(root);
-            Assert.True(raised.WaitOne(30000));
-            // The children are processed after the parent is raised, on the same thread.
-            for (int i = 0; i < 300 && processor.Processing; i++)
-                Thread.Sleep(100);
-            Assert.False(processor.Processing);
-            return root;
-        }
-
         static byte[] Plain()
         {
             byte[] plain = new byte[10000];
@@ -104,7 +86,8 @@ namespace FenroMex.Tests
             byte[] plain = Plain();
             foreach (var c in new[] { new { Ext = ".txt", Alg = 1u }, new { Ext = ".bin", Alg = 2u } })
             {
-                Content root = Process(MakeFile(c.Ext, c.Alg, plain, Cert.GetCertHash()));
+                Content root = new Content(MakeFile(c.Ext, c.Alg, plain, Cert.GetCertHash()), null);
+                TestFiles.Process(root);
                 Assert.True(root.HideThumb);
                 Content child = Assert.Single(root.Children);
                 Assert.Equal(c.Ext, child.Ext);
@@ -134,7 +117,11 @@ namespace FenroMex.Tests
             File.WriteAllBytes(header, bytes.Take(40).ToArray());
 
             foreach (string file in new[] { unknown, magic, cut, header })
-                Assert.Empty(Process(file).Children);
+            {
+                Content root = new Content(file, null);
+                TestFiles.Process(root);
+                Assert.Empty(root.Children);
+            }
 
             string[] log = File.ReadAllLines(Log.Filename);
             Assert.Contains(log, l => l.Contains("pCert == IntPtr.Zero: Error=0x80092004") && l.Contains("File=" + unknown));

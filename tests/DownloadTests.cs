@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using FenroMex.Services;
@@ -13,53 +11,6 @@ namespace FenroMex.Tests
 {
     public class DownloadTests
     {
-        // Serves each request on its own thread from 127.0.0.1 on a free port.
-        private static HttpListener Serve(Action<HttpListenerContext> handle, out string url)
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext c = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => { try { handle(c); c.Response.Close(); } catch { } });
-                    }
-                }
-                catch { }
-            }) { IsBackground = true }.Start();
-            return listener;
-        }
-
-        // Runs the content through ContentProcessor with a real Downloader on a Control, as the
-        // viewer does after starting the codecs, and waits until the downloader reports it.
-        private static Content Process(Content content, List<string> commands = null, Action<ContentProcessor> during = null)
-        {
-            LEADUtils.InitCodecs();
-            using (Control control = new Control())
-            {
-                IntPtr handle = control.Handle;
-                Downloader downloader = new Downloader(control);
-                ManualResetEvent done = new ManualResetEvent(false);
-                downloader.OnDownloadFileEvent += c => { if (c == content) done.Set(); };
-                if (commands != null)
-                    downloader.OnCommandEvent += commands.Add;
-                ContentProcessor processor = new ContentProcessor(downloader);
-                processor.Process(content);
-                if (during != null)
-                    during(processor);
-                Assert.True(done.WaitOne(20000), "not reported");
-                return content;
-            }
-        }
-
         [Fact]
         public void LocalFileIsTypedInPlaceAndAMissingOneIsIgnored()
         {
@@ -93,7 +44,7 @@ namespace FenroMex.Tests
             byte[] body = new byte[20000];
             new Random(5).NextBytes(body);
             string url;
-            using (Serve(c =>
+            using (TestFiles.Serve(c =>
             {
                 if (c.Request.Url.AbsolutePath == "/missing.pdf")
                 {
@@ -105,7 +56,8 @@ namespace FenroMex.Tests
                 c.Response.OutputStream.Write(body, 0, body.Length);
             }, out url))
             {
-                Content content = Process(new Content(url + "get?id=1", null));
+                Content content = new Content(url + "get?id=1", null);
+                TestFiles.Process(content);
                 Assert.Equal(200u, content.ResponseCode);
                 Assert.Equal("video/mp4", content.ContentType);
                 Assert.Equal("clip n\u00ef.MP4", content.OriginalFilename);
@@ -126,7 +78,7 @@ namespace FenroMex.Tests
         {
             ManualResetEvent started = new ManualResetEvent(false);
             string url;
-            using (Serve(c =>
+            using (TestFiles.Serve(c =>
             {
                 c.Response.ContentLength64 = 200 * 1000;
                 for (int i = 0; i < 200; i++)
@@ -140,7 +92,8 @@ namespace FenroMex.Tests
             }, out url))
             {
                 Stopwatch watch = new Stopwatch();
-                Content content = Process(new Content(url + "slow.bin", null), null, processor =>
+                Content content = new Content(url + "slow.bin", null);
+                TestFiles.Process(content, null, processor =>
                 {
                     Assert.True(started.WaitOne(10000));
                     watch.Start();
@@ -157,7 +110,8 @@ namespace FenroMex.Tests
             foreach (string command in new[] { "-cmd", "/cmd" })
             {
                 List<string> commands = new List<string>();
-                Content content = Process(new Content(command, null), commands);
+                Content content = new Content(command, null);
+                TestFiles.Process(content, commands);
                 Assert.Equal(new[] { command }, commands);
                 Assert.True(content.HideThumb);
             }

@@ -39,44 +39,24 @@ namespace FenroMex.Tests
             return Path.Combine(dir, Guid.NewGuid() + ext);
         }
 
-        // An image file, 400x300 of one colour.
-        private string MakeImage(string ext, ImageFormat format, Color color)
+        // A new file in the temp folder with the bytes.
+        private string Write(string ext, byte[] bytes)
         {
             string file = TempFile(ext);
-            using (Bitmap bitmap = new Bitmap(400, 300))
-            using (FileStream stream = File.Create(file))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(color);
-                bitmap.Save(stream, format);
-            }
+            File.WriteAllBytes(file, bytes);
             return file;
         }
 
-        // A TIFF written by hand (libgdiplus writes one page only), page n 400+100n x 300+50n: a grey level
-        // gives an 8-bit page, -1 a white 1-bit CCITT G4 page (an all-white line is one V0 code, bit 1).
+        // An image file, 400x300 of one colour.
+        private string MakeImage(string ext, ImageFormat format, Color color)
+        {
+            return Write(ext, TestFiles.Image(400, 300, color, format));
+        }
+
+        // A TIFF file, page n 400+100n x 300+50n of the grey level (-1: a white 1-bit CCITT G4 page).
         private string MakeTiff(params int[] greys)
         {
-            string file = TempFile(".tif");
-            using (BinaryWriter w = new BinaryWriter(File.Create(file)))
-            {
-                w.Write(0x002A4949);
-                for (int n = 0; n < greys.Length; n++)
-                {
-                    int width = 400 + 100 * n, height = 300 + 50 * n, data = (int)w.BaseStream.Position + 4;
-                    bool g4 = greys[n] < 0;
-                    byte[] pixels = g4 ? Enumerable.Repeat((byte)0xFF, height / 8).Concat(new[] { (byte)(0xFF00 >> (height % 8)) }).ToArray() : Enumerable.Repeat((byte)greys[n], width * height).ToArray();
-                    w.Write(data + pixels.Length);
-                    w.Write(pixels);
-                    w.Write((short)8);
-                    foreach (int[] tag in new[] { new[] { 256, 4, width }, new[] { 257, 4, height }, new[] { 258, 3, g4 ? 1 : 8 }, new[] { 259, 3, g4 ? 4 : 1 },
-                                                  new[] { 262, 3, g4 ? 0 : 1 }, new[] { 273, 4, data }, new[] { 277, 3, 1 }, new[] { 279, 4, pixels.Length } })
-                    {
-                        w.Write((short)tag[0]); w.Write((short)tag[1]); w.Write(1); w.Write(tag[2]);
-                    }
-                }
-                w.Write(0);
-            }
-            return file;
+            return Write(".tif", TestFiles.Tiff(greys.Select((grey, n) => (400 + 100 * n, 300 + 50 * n, grey)).ToArray()));
         }
 
         private static Bitmap Saved(string file)

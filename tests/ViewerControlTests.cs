@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -52,56 +50,10 @@ namespace FenroMex.Tests
             return file;
         }
 
+        // A 90x60 PNG of one colour.
         private static byte[] Png(Color color)
         {
-            using (Bitmap bitmap = new Bitmap(90, 60))
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(color);
-                bitmap.Save(ms, ImageFormat.Png);
-                return ms.ToArray();
-            }
-        }
-
-        // Written by hand (libgdiplus can't add pages): 80x100 8-bit grey pages, one a grey level.
-        private static byte[] Tiff(params byte[] greys)
-        {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            w.Write(0x002A4949);
-            foreach (byte grey in greys)
-            {
-                int data = (int)ms.Position + 4, size = 80 * 100;
-                w.Write(data + size); // where this page's directory starts, after its pixels
-                w.Write(Enumerable.Repeat(grey, size).ToArray());
-                w.Write((short)8);
-                foreach (int[] tag in new[] { new[] { 256, 4, 80 }, new[] { 257, 4, 100 }, new[] { 258, 3, 8 }, new[] { 259, 3, 1 },
-                                              new[] { 262, 3, 1 }, new[] { 273, 4, data }, new[] { 277, 3, 1 }, new[] { 279, 4, size } })
-                {
-                    w.Write((short)tag[0]); w.Write((short)tag[1]); w.Write(1); w.Write(tag[2]);
-                }
-            }
-            w.Write(0);
-            return ms.ToArray();
-        }
-
-        // Two 200x300 pages, the first filled black, the second blank (no xref table: PDFium rebuilds it).
-        private static byte[] Pdf()
-        {
-            return Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj <</Type/Catalog/Pages 2 0 R>> endobj\n2 0 obj <</Type/Pages/Kids[3 0 R 4 0 R]/Count 2>> endobj\n" +
-                "3 0 obj <</Type/Page/Parent 2 0 R/MediaBox[0 0 200 300]/Contents 5 0 R>> endobj\n4 0 obj <</Type/Page/Parent 2 0 R/MediaBox[0 0 200 300]>> endobj\n" +
-                "5 0 obj <</Length 16>> stream\n0 0 200 300 re f\nendstream endobj\ntrailer <</Root 1 0 R>>\n%%EOF\n");
-        }
-
-        private static byte[] Zip(params byte[][] pngs)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create))
-                    for (int i = 0; i < pngs.Length; i++)
-                        using (Stream s = zip.CreateEntry("p" + i + ".png").Open()) s.Write(pngs[i], 0, pngs[i].Length);
-                return ms.ToArray();
-            }
+            return TestFiles.Image(90, 60, color);
         }
 
         private static Bitmap Thumb(Thumbs thumbs, Content content)
@@ -126,7 +78,7 @@ namespace FenroMex.Tests
         [Fact]
         public void StartWithATiffShowsAThumbnailAPageTheFirstShownAndSelectingTheThirdShowsIt()
         {
-            EvveDexVWControl viewer = Host(Write("doc.tif", Tiff(0, 128, 255)));
+            EvveDexVWControl viewer = Host(Write("doc.tif", TestFiles.Tiff((80, 100, 0), (80, 100, 128), (80, 100, 255))));
             AssertThumbs(viewer, Color.Black, Color.Gray, Color.White);
             Thumbs thumbs = Find<Thumbs>(viewer);
             ImageControl image = Find<ImageControl>(viewer);
@@ -146,10 +98,10 @@ namespace FenroMex.Tests
             AssertThumbs(Host(Write("one.png", Png(Color.Red))), Color.Red);
             form.Dispose();
             form = new Form();
-            AssertThumbs(Host(Write("two.zip", Zip(Png(Color.Blue), Png(Color.Red)))), Color.Blue, Color.Red);
+            AssertThumbs(Host(Write("two.zip", TestFiles.Zip(("p0.png", Png(Color.Blue)), ("p1.png", Png(Color.Red))))), Color.Blue, Color.Red);
             form.Dispose();
             form = new Form();
-            AssertThumbs(Host(Write("doc.pdf", Pdf())), Color.Black, Color.White);
+            AssertThumbs(Host(Write("doc.pdf", TestFiles.Pdf(true, false))), Color.Black, Color.White);
         }
 
         [Fact]
