@@ -10,7 +10,7 @@ what="${1:-}"; shift || true
 
 missing=()
 command -v mono >/dev/null || missing+=(mono-devel)
-ldconfig -p | grep -q libgdiplus || missing+=(libgdiplus)
+ldconfig -p 2>/dev/null | grep libgdiplus >/dev/null || missing+=(libgdiplus)
 command -v xvfb-run >/dev/null || missing+=(xvfb xauth)
 if [ ${#missing[@]} -gt 0 ]; then
   sudo=""; [ "$(id -u)" = 0 ] || sudo="sudo"
