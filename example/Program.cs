@@ -6,7 +6,8 @@ namespace ExampleHost
 {
     /// <summary>
     /// The host's part only: a window holding the viewer control, which is handed the path or URL
-    /// given on the command line.
+    /// given on the command line. Commands from the document go to the console, the mouse position
+    /// in the page to the window's title.
     /// </summary>
     static class Program
     {
@@ -19,6 +20,8 @@ namespace ExampleHost
             form.Size = new System.Drawing.Size(1000, 750);
             EvveDexVWControl viewer = new EvveDexVWControl();
             viewer.Dock = DockStyle.Fill;
+            viewer.OnCommand += command => Console.WriteLine(command);
+            viewer.OnStatus += status => form.Text = "EvveDex " + status;
             form.Controls.Add(viewer);
             if (args.Length > 0)
                 form.Shown += (s, e) => viewer.Open(args[0]);

@@ -196,6 +196,7 @@ namespace FenroMex.Tests
                 Tuple.Create("http://h/get", "application/pdf", ContentTypeEnum.Pdf, ".pdf"),
                 Tuple.Create("doc", "text/xml; charset=utf-8", ContentTypeEnum.Xml, ".xml"),
                 Tuple.Create("scan", "image/tiff", ContentTypeEnum.Image, ".tif"),
+                Tuple.Create("scan.TIFF", (string)null, ContentTypeEnum.Image, ".tif"),
                 Tuple.Create("pic.GIF", "application/octet-stream", ContentTypeEnum.Image, ".gif"),
                 Tuple.Create("song.mp3", "audio/mpeg", ContentTypeEnum.MultiMedia, ".mp3"),
                 Tuple.Create("note.txt", "text/plain", ContentTypeEnum.Unknown, ".txt"),

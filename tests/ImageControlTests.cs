@@ -119,6 +119,25 @@ namespace FenroMex.Tests
         }
 
         [Fact]
+        public void APdfPageShowsRenderedAndSavesAsJpeg()
+        {
+            string pdf = Write(".pdf", TestFiles.Pdf(true, false));
+            string target = TempFile(".out");
+            Func<int, double> shown = pageNo =>
+            {
+                Assert.True(control.ShowContent(Page(pdf, pageNo)));
+                control.Save(target);
+                using (Bitmap saved = Saved(target))
+                {
+                    Assert.Equal(ImageFormat.Jpeg.Guid, saved.RawFormat.Guid);
+                    return saved.GetPixel(saved.Width / 2, saved.Height / 2).GetBrightness();
+                }
+            };
+            Assert.True(shown(1) < 0.1);
+            Assert.True(shown(2) > 0.9);
+        }
+
+        [Fact]
         public void ToolbarRotatesAndZooms()
         {
             control.ShowContent(Page(MakeImage(".png", ImageFormat.Png, Color.Red), 1));
@@ -181,6 +200,14 @@ namespace FenroMex.Tests
             Point scroll = Viewer.ScrollPosition;
             Drag(new Point(200, 200), new Point(150, 180));
             Assert.Equal(new Point(scroll.X - 50, scroll.Y - 20), Viewer.ScrollPosition);
+
+            // At 200 % panned by 150 pixels, the image point (100, 100) lies under the client point (50, 50).
+            Type("200");
+            Viewer.ScrollPosition = Point.Empty;
+            Drag(new Point(300, 300), new Point(150, 150));
+            Drag(new Point(50, 50), new Point(50, 50));
+            Assert.Equal("100x100", status);
+            Assert.Equal(new Point(50, 50), Viewer.ImagePointToCoord(new Point(100, 100)));
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace FenroMex.Tests
         [Fact]
         public void StartWithATiffShowsAThumbnailAPageTheFirstShownAndSelectingTheThirdShowsIt()
         {
-            EvveDexVWControl viewer = Host(Write("doc.tif", TestFiles.Tiff((80, 100, 0), (80, 100, 128), (80, 100, 255))));
+            EvveDexVWControl viewer = Host(Write("doc.tiff", TestFiles.Tiff((80, 100, 0), (80, 100, 128), (80, 100, 255))));
             AssertThumbs(viewer, Color.Black, Color.Gray, Color.White);
             Thumbs thumbs = Find<Thumbs>(viewer);
             ImageControl image = Find<ImageControl>(viewer);
@@ -93,15 +93,48 @@ namespace FenroMex.Tests
         }
 
         [Fact]
-        public void StartWithAPngAZipOfTwoImagesAndAPdfShowsTheirPagesThumbnails()
+        public void StartWithAPngAZipOfTwoImagesOfTheSameNameAndAPdfShowsTheirPagesThumbnails()
         {
             AssertThumbs(Host(Write("one.png", Png(Color.Red))), Color.Red);
             form.Dispose();
             form = new Form();
-            AssertThumbs(Host(Write("two.zip", TestFiles.Zip(("p0.png", Png(Color.Blue)), ("p1.png", Png(Color.Red))))), Color.Blue, Color.Red);
+            AssertThumbs(Host(Write("two.zip", TestFiles.Zip(("a/p.png", Png(Color.Blue)), ("b/p.png", Png(Color.Red))))), Color.Blue, Color.Red);
             form.Dispose();
             form = new Form();
             AssertThumbs(Host(Write("doc.pdf", TestFiles.Pdf(true, false))), Color.Black, Color.White);
+        }
+
+        [Fact]
+        public void ListCommandsAndTheMousePositionReachTheHostAndFirstPagesAreMarkedOnScreen()
+        {
+            Write("two.tif", TestFiles.Tiff((80, 100, 200), (80, 100, 200)));
+            Write("one.png", Png(Color.Blue));
+            EvveDexVWControl viewer = new EvveDexVWControl { Dock = DockStyle.Fill };
+            List<string> commands = new List<string>(), status = new List<string>();
+            viewer.OnCommand += commands.Add;
+            viewer.OnStatus += status.Add;
+            form.Controls.Add(viewer);
+            form.Show();
+            viewer.Open(Write("list.evvedex", Encoding.ASCII.GetBytes("two.tif\r\none.png\r\n-print\r\n/x\r\n")));
+            AssertThumbs(viewer, Color.Empty, Color.Empty, Color.Blue);
+            Assert.True(WinFormsHelper.PumpUntil(() => commands.Count == 2));
+            Assert.Equal(new[] { "-print", "/x" }, commands);
+            ImageViewer page = Find<ImageViewer>(viewer);
+            Assert.True(WinFormsHelper.PumpUntil(() => page.IsImageAvailable));
+            typeof(Control).GetMethod("OnMouseMove", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(page, new object[] { new MouseEventArgs(MouseButtons.None, 0, 10, 20, 0) });
+            Assert.Equal("10x20", status.Last());
+
+            // What the screen shows: the DimGray triangle in the upper left corner of pages 1/2 and 1/1 only.
+            Thumbs thumbs = Find<Thumbs>(viewer);
+            thumbs.Refresh();
+            Application.DoEvents();
+            Rectangle list = thumbs.RectangleToScreen(thumbs.ClientRectangle);
+            Bitmap screen = new Bitmap(list.Width, list.Height);
+            using (Graphics g = Graphics.FromImage(screen))
+                g.CopyFromScreen(list.Location, Point.Empty, list.Size);
+            Assert.Equal(new[] { true, false, true }, Enumerable.Range(0, 3).Select(i => thumbs.GetItemRect(i))
+                .Select(r => screen.GetPixel(r.X + 3, r.Y + 3).ToArgb() == Color.DimGray.ToArgb()));
         }
 
         [Fact]

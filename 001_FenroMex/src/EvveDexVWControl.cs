@@ -7,7 +7,8 @@ namespace FenroMex
     /// <summary>
     /// The viewer control a host places on its window: the thumbnails on the left, the selected
     /// page on the right. Open hands a document's path or URL to the content processor; every
-    /// content the downloader reports that has a thumbnail is added to the list.
+    /// content the downloader reports that has a thumbnail is added to the list. Commands and the
+    /// page view's mouse position are handed on to the host.
     /// </summary>
     [ComVisible(false)]
     public class EvveDexVWControl : UserControl
@@ -16,6 +17,9 @@ namespace FenroMex
         private ImageControl imageControl;
         private Downloader downloader;
         private ContentProcessor processor;
+
+        public event Types.OnCommandDelegate OnCommand;
+        public event OnStatusDelegate OnStatus;
 
         public EvveDexVWControl()
         {
@@ -27,6 +31,7 @@ namespace FenroMex
             thumbs.OnThumbSelect += new Thumbs.OnThumbSelectDelegate(Thumbs_OnThumbSelect);
             imageControl = new ImageControl();
             imageControl.Dock = DockStyle.Fill;
+            imageControl.OnStatus += new OnStatusDelegate(ImageControl_OnStatus);
             SplitContainer split = new SplitContainer();
             split.Dock = DockStyle.Fill;
             split.FixedPanel = FixedPanel.Panel1;
@@ -38,6 +43,7 @@ namespace FenroMex
             // The handler's target is this control, so the downloader invokes it on the UI thread.
             downloader = new Downloader(this);
             downloader.OnDownloadFileEvent += new Types.OnDownloadFileDelegate(Downloader_OnDownloadFile);
+            downloader.OnCommandEvent += new Types.OnCommandDelegate(Downloader_OnCommand);
             processor = new ContentProcessor(downloader);
         }
 
@@ -64,6 +70,16 @@ namespace FenroMex
         {
             if (!content.HideThumb)
                 thumbs.AddThumb(content);
+        }
+
+        private void Downloader_OnCommand(string command)
+        {
+            if (OnCommand != null) OnCommand(command);
+        }
+
+        private void ImageControl_OnStatus(string status)
+        {
+            if (OnStatus != null) OnStatus(status);
         }
 
         private void Thumbs_OnThumbSelect(Content content)

@@ -52,7 +52,7 @@ namespace FenroMex
 				// smaller than the view); a negative X or Y means the page is scrolled and the
 				// scroll is subtracted instead. Example: offset 20, scale 2, scroll 0, screen X
 				// 120 gives image X 50.
-				img = new System.Drawing.Point((int)((pt.X - phyRectTLOffset.X) / this.CurrentXScaleFactor) - this.ScrollPosition.X, (int)((pt.Y - phyRectTLOffset.Y) / this.CurrentYScaleFactor) - this.ScrollPosition.Y);
+				img = new System.Drawing.Point((int)((pt.X - phyRectTLOffset.X - this.ScrollPosition.X) / this.CurrentXScaleFactor), (int)((pt.Y - phyRectTLOffset.Y - this.ScrollPosition.Y) / this.CurrentYScaleFactor));
 				// Results are clamped to 0..ImageWidth/ImageHeight inclusive, so a point past the
 				// edge maps to the edge rather than outside the page.
 				if (img.X < 0)

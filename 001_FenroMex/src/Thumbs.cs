@@ -69,7 +69,13 @@ namespace FenroMex
 		{
 			// The default item is drawn first; a first page then gets a 10-pixel triangle in its
 			// upper left corner.
-			e.DrawDefault = true;
+			// The list would draw its default after this handler, over the triangle, so the item is
+			// drawn here as the default draws it: the thumbnail, then the text, highlighted when selected.
+			e.DrawDefault = false;
+			Rectangle label = e.Item.GetBounds(ItemBoundsPortion.Label);
+			LargeImageList.Draw(e.Graphics, e.Item.GetBounds(ItemBoundsPortion.Icon).Location, e.Item.ImageIndex);
+			if (e.Item.Selected) e.Graphics.FillRectangle(SystemBrushes.Highlight, label);
+			TextRenderer.DrawText(e.Graphics, e.Item.Text, Font, label, e.Item.Selected ? SystemColors.HighlightText : ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
 			Content c = this.GetThumb(e.Item.Index);
 			if (c != null)
 			{

@@ -1,12 +1,16 @@
 // Stand-in for LEADTOOLS' codecs (namespace Leadtools.Codecs): load, save and page count of BMP,
-// JPEG (codec CMP), GIF, PNG and multi-page TIFF through System.Drawing. Files are opened through
-// managed streams only, so MONO_IOMAP maps Windows-style paths.
+// JPEG (codec CMP), GIF, PNG and multi-page TIFF through System.Drawing; a PDF page loads rendered
+// through the Pdfium.Net SDK's stand-in. Files are opened through managed streams only, so
+// MONO_IOMAP maps Windows-style paths.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
+using Patagames.Pdf.Enums;
+using Patagames.Pdf.Net;
 
 namespace Leadtools.Codecs
 {
@@ -58,7 +62,10 @@ namespace Leadtools.Codecs
         /// <summary>Loads page firstPage (1-based) of the file; the other arguments are not used.</summary>
         public RasterImage Load(string fileName, int bitsPerPixel, CodecsLoadByteOrder order, int firstPage, int lastPage)
         {
-            using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName))))
+            byte[] bytes = File.ReadAllBytes(fileName);
+            if (Encoding.ASCII.GetString(bytes, 0, Math.Min(5, bytes.Length)) == "%PDF-")
+                return LoadPdfPage(bytes, firstPage);
+            using (Image img = Image.FromStream(new MemoryStream(bytes)))
             {
                 if (firstPage < 1 || firstPage > PageCount(img)) throw new ArgumentOutOfRangeException("firstPage");
                 if (firstPage > 1) img.SelectActiveFrame(FrameDimension.Page, firstPage - 1);
@@ -101,6 +108,28 @@ namespace Leadtools.Codecs
         }
 
         public void Dispose() { }
+
+        /// <summary>
+        /// The PDF page (1-based) rendered on white at 150 dpi, as a 24-bit image of no raster
+        /// format (Unknown).
+        /// </summary>
+        private static RasterImage LoadPdfPage(byte[] bytes, int pageNo)
+        {
+            using (PdfDocument doc = PdfDocument.Load(bytes))
+            {
+                PdfPage page = doc.Pages[pageNo - 1];
+                int width = (int)Math.Round(page.Width * 150 / 72), height = (int)Math.Round(page.Height * 150 / 72);
+                using (PdfBitmap rendered = new PdfBitmap(width, height, true))
+                {
+                    rendered.FillRect(0, 0, width, height, Color.White);
+                    page.Render(rendered, 0, 0, width, height, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
+                    Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+                    using (Graphics g = Graphics.FromImage(bitmap))
+                        g.DrawImage(rendered.Image, 0, 0, width, height);
+                    return new RasterImage(bitmap, RasterImageFormat.Unknown, 24);
+                }
+            }
+        }
 
         private static int PageCount(Image img)
         {

@@ -1,5 +1,5 @@
-// Stand-in for the Pdfium.Net SDK (Patagames.Pdf, .Net, .Enums): only the members FenroMex calls
-// (PdfDocument, its pages, PdfBitmap, PageRotate, RenderFlags), done through PDFium's C API in
+// Stand-in for the Pdfium.Net SDK (Patagames.Pdf, .Net, .Enums): only the members FenroMex and the
+// LEADTOOLS stand-in call (PdfDocument, its pages and their size, PdfBitmap, PageRotate, RenderFlags), done through PDFium's C API in
 // libpdfium.so from the NuGet package bblanchon.PDFium.Linux, which the build copies beside this assembly.
 using System;
 using System.Drawing;
@@ -35,6 +35,7 @@ namespace Patagames.Pdf
         [DllImport(Lib)] internal static extern int FPDF_GetPageCount(IntPtr document);
         [DllImport(Lib)] internal static extern IntPtr FPDF_LoadPage(IntPtr document, int index);
         [DllImport(Lib)] internal static extern void FPDF_ClosePage(IntPtr page);
+        [DllImport(Lib)] internal static extern int FPDF_GetPageSizeByIndex(IntPtr document, int index, out double width, out double height);
         [DllImport(Lib)] internal static extern void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int x, int y, int width, int height, int rotate, int flags);
         [DllImport(Lib)] internal static extern IntPtr FPDFBitmap_Create(int width, int height, int alpha);
         // color is FPDF_DWORD, an unsigned long: 64 bits on Linux x64 and arm64
@@ -140,6 +141,21 @@ namespace Patagames.Pdf.Net
         {
             this.doc = doc;
             this.index = index;
+        }
+
+        /// <summary>The page's width in points (1/72 inch).</summary>
+        public float Width { get { return (float)Size().X; } }
+
+        /// <summary>The page's height in points.</summary>
+        public float Height { get { return (float)Size().Y; } }
+
+        private PointF Size()
+        {
+            double width, height;
+            lock (Pdfium.SyncLock)
+                if (Pdfium.FPDF_GetPageSizeByIndex(doc.Handle, index, out width, out height) == 0)
+                    throw new Exception("PDF page size failed, PDFium error " + Pdfium.FPDF_GetLastError());
+            return new PointF((float)width, (float)height);
         }
 
         public void Render(PdfBitmap bitmap, int x, int y, int width, int height, PageRotate rotate, RenderFlags flags)

@@ -23,8 +23,9 @@ namespace FenroMex.Compression
         }
 
         /// <summary>
-        /// Writes every file of the archive (folders flattened) to dir as prefix + its name and adds
-        /// each written path to list. Callers pass no filter (null): every entry.
+        /// Writes every file of the archive (folders flattened) to dir as prefix + its name, or the
+        /// next free name when an entry of another folder took it, and adds each written path to
+        /// list. Callers pass no filter (null): every entry.
         /// </summary>
         public void ExtractToDir(string dir, string filter, bool overwrite, string prefix, List<string> list)
         {
@@ -33,7 +34,7 @@ namespace FenroMex.Compression
                 if (string.IsNullOrEmpty(entry.Name))
                     continue; //mapa
 
-                string filename = dir + "\\" + prefix + entry.Name;
+                string filename = Utils.GetNextFileName(dir + "\\" + prefix + entry.Name);
                 using (Stream input = entry.Open())
                 using (FileStream output = new FileStream(filename, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {

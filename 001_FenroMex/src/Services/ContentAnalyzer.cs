@@ -22,6 +22,9 @@ namespace FenroMex.Services
                 name = Uri.UnescapeDataString(uri.AbsolutePath);
 
             ext = GetExtension(name);
+            // ".tiff" is written ".tif", as Utils.ContentTypeToExt gives it.
+            if (ext == ".tiff")
+                ext = ".tif";
             if (string.IsNullOrEmpty(ext))
                 ext = Utils.ContentTypeToExt(type);
 
