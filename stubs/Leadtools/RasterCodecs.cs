@@ -123,10 +123,8 @@ namespace Leadtools.Codecs
                 {
                     rendered.FillRect(0, 0, width, height, Color.White);
                     page.Render(rendered, 0, 0, width, height, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
-                    Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-                    using (Graphics g = Graphics.FromImage(bitmap))
-                        g.DrawImage(rendered.Image, 0, 0, width, height);
-                    return new RasterImage(bitmap, RasterImageFormat.Unknown, 24);
+                    // a copy: the rendered pixels are PDFium's and go with it
+                    return new RasterImage(new Bitmap(rendered.Image), RasterImageFormat.Unknown, 24);
                 }
             }
         }

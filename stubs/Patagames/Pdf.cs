@@ -1,6 +1,7 @@
 // Stand-in for the Pdfium.Net SDK (Patagames.Pdf, .Net, .Enums): only the members FenroMex and the
-// LEADTOOLS stand-in call (PdfDocument, its pages and their size, PdfBitmap, PageRotate, RenderFlags), done through PDFium's C API in
-// libpdfium.so from the NuGet package bblanchon.PDFium.Linux, which the build copies beside this assembly.
+// LEADTOOLS stand-in call (PdfDocument, its pages and their size, PdfBitmap, PageRotate,
+// RenderFlags), done through PDFium's C API in libpdfium.so from the NuGet package
+// bblanchon.PDFium.Linux, which the build copies beside this assembly.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -144,18 +145,18 @@ namespace Patagames.Pdf.Net
         }
 
         /// <summary>The page's width in points (1/72 inch).</summary>
-        public float Width { get { return (float)Size().X; } }
+        public float Width { get { return Size().Width; } }
 
         /// <summary>The page's height in points.</summary>
-        public float Height { get { return (float)Size().Y; } }
+        public float Height { get { return Size().Height; } }
 
-        private PointF Size()
+        private SizeF Size()
         {
             double width, height;
             lock (Pdfium.SyncLock)
                 if (Pdfium.FPDF_GetPageSizeByIndex(doc.Handle, index, out width, out height) == 0)
                     throw new Exception("PDF page size failed, PDFium error " + Pdfium.FPDF_GetLastError());
-            return new PointF((float)width, (float)height);
+            return new SizeF((float)width, (float)height);
         }
 
         public void Render(PdfBitmap bitmap, int x, int y, int width, int height, PageRotate rotate, RenderFlags flags)
