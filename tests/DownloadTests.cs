@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using FenroMex.Services;
@@ -100,8 +101,50 @@ namespace FenroMex.Tests
                     processor.Stop();
                 });
                 Assert.True(watch.ElapsedMilliseconds < 5000, "took " + watch.ElapsedMilliseconds);
-                Assert.InRange(new FileInfo(content.Filename).Length, 1, 100000);
+                // the part written is not taken for the content's file
+                Assert.InRange(new FileInfo(content.TempFilename).Length, 1, 100000);
+                Assert.Null(content.Filename);
             }
+        }
+
+        [Fact]
+        public void StopOrANewRunEndsTheRunInProgress()
+        {
+            LEADUtils.InitCodecs();
+            string dir = Directory.CreateDirectory("DownloadTests_" + Guid.NewGuid().ToString("N")).Name;
+            ManualResetEvent started = new ManualResetEvent(false);
+            string url;
+            using (TestFiles.Serve(c =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    c.Response.OutputStream.Write(new byte[1000], 0, 1000);
+                    c.Response.OutputStream.Flush();
+                    started.Set();
+                    Thread.Sleep(50);
+                }
+            }, out url))
+            {
+                File.WriteAllBytes(Path.Combine(dir, "a.png"), TestFiles.Image(10, 10, System.Drawing.Color.Red));
+                List<Content> raised = new List<Content>();
+                Downloader downloader = new Downloader(new Control());
+                downloader.OnDownloadFileEvent += c => { lock (raised) raised.Add(c); };
+
+                // A new run while a line of the list downloads, then Stop: the earlier list goes no
+                // further than that line, the new one no further than itself.
+                ContentProcessor processor = new ContentProcessor(downloader);
+                Content list = new Content(Path.Combine(dir, "b.evvedex"), null);
+                File.WriteAllText(list.URL, url + "slow.bin\r\na.png\r\n");
+                Content next = new Content(Path.Combine(dir, "a.evvedex"), null);
+                File.WriteAllText(next.URL, "a.png\r\n");
+                processor.Process(list);
+                Assert.True(started.WaitOne(10000));
+                processor.Process(next);
+                processor.Stop();
+                processor.Dispose();
+                Assert.Equal(new[] { list, list.Children[0], next }, raised);
+            }
+            Utils.RemoveFolder(dir);
         }
 
         [Fact]
@@ -179,6 +222,12 @@ namespace FenroMex.Tests
 
             Content c5 = parse("http://127.0.0.1/get.pdf", "Content-Disposition: attachment; filename=x.pdf%22.png\r\n");
             Assert.Equal(new object[] { "x.pdf .png", ContentTypeEnum.Image, ".png" }, new object[] { c5.OriginalFilename, c5.ContentTypeInfo, c5.Ext });
+
+            // a value ends where the next parameter begins
+            Content c6 = parse("http://127.0.0.1/get", "Content-Disposition: attachment; filename=\"scan.tif\"; size=5\r\n");
+            Assert.Equal(new object[] { "scan.tif", ContentTypeEnum.Image, ".tif" }, new object[] { c6.OriginalFilename, c6.ContentTypeInfo, c6.Ext });
+            Content c7 = parse("http://127.0.0.1/get", "Content-Disposition: attachment; filename*=UTF-8''a%20b.pdf; filename=\"a.pdf\"\r\n");
+            Assert.Equal(new object[] { "a b.pdf", ContentTypeEnum.Pdf, ".pdf" }, new object[] { c7.OriginalFilename, c7.ContentTypeInfo, c7.Ext });
         }
 
         [Fact]

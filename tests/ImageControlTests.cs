@@ -165,6 +165,14 @@ namespace FenroMex.Tests
             Type("150");
             Assert.Equal(1.5, Viewer.ScaleFactor, 3);
             Assert.Equal("150 %", Item<ToolStripComboBox>("tbZoom").Text);
+
+            // Centred, from a fit mode: the mode turns Normal and the step starts from the fitted scale.
+            Viewer.CenterMode = CenterModeEnum.Both;
+            Click("tbZoomAll");
+            double fit = Viewer.CurrentXScaleFactor;
+            Click("tbZoomIn");
+            Assert.Equal(ZoomModeEnum.Normal, Viewer.ZoomMode);
+            Assert.Equal(fit * 1.1, Viewer.CurrentXScaleFactor, 2);
         }
 
         [Fact]
@@ -260,6 +268,14 @@ namespace FenroMex.Tests
             control.ShowContent(Page(icon, 1));
             control.Save(target);
             using (Image saved = Saved(target)) Assert.Equal(ImageFormat.Jpeg.Guid, saved.RawFormat.Guid);
+
+            // A page saved into its own TIFF goes in at its number; the document's pages stay.
+            string doc = MakeTiff(0, 64, 128);
+            control.ShowContent(Page(doc, 2));
+            control.Save(doc);
+            using (Bitmap saved = Saved(doc))
+                Assert.Equal(new[] { new Size(400, 300), new Size(500, 350), new Size(500, 350), new Size(600, 400) },
+                    Enumerable.Range(0, saved.GetFrameCount(FrameDimension.Page)).Select(i => { saved.SelectActiveFrame(FrameDimension.Page, i); return saved.Size; }));
         }
 
         [Fact]

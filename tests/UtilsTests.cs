@@ -38,6 +38,9 @@ namespace FenroMex.Tests
             Assert.Equal(Path.Combine(dir, "a(1).txt"), a1);
             File.WriteAllText(a1, "x");
             Assert.Equal(Path.Combine(dir, "a(2).txt"), Utils.GetNextFileName(a));
+            string b = Path.Combine(dir, "b");
+            File.WriteAllText(b, "x");
+            Assert.Equal(Path.Combine(dir, "b(1)"), Utils.GetNextFileName(b));
 
             Directory.CreateDirectory(Path.Combine(dir, "sub", "deeper"));
             File.WriteAllText(Path.Combine(dir, "sub", "deeper", "b.txt"), "x");

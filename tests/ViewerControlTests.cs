@@ -159,6 +159,21 @@ namespace FenroMex.Tests
         }
 
         [Fact]
+        public void ClosingTheWindowWhileThePagesLoadEndsAtOnceAndTheLoadingStopsQuietly()
+        {
+            string text = "";
+            for (int i = 0; i < 40; i++)
+                text += Path.GetFileName(Write(i + ".png", TestFiles.Image(800, 600, Color.Red))) + "\r\n";
+            Thumbs thumbs = Find<Thumbs>(Host(Write("list.evvedex", Encoding.ASCII.GetBytes(text))));
+            Assert.True(WinFormsHelper.PumpUntil(() => thumbs.Count > 0));
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            form.Dispose();
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 5000);
+            // a thumbnail made after the close must not fail on its thread (which would end the process)
+            Thread.Sleep(1500);
+        }
+
+        [Fact]
         public void SelectionTracksEveryPickedThumbAndTheLastOneAddedIsTheSelectedThumb()
         {
             Thumbs thumbs = new Thumbs { Dock = DockStyle.Fill };

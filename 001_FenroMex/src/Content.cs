@@ -174,6 +174,7 @@ namespace FenroMex
             HideThumb = source.HideThumb;
 
             PageNo = source.PageNo;
+            TotalPages = source.TotalPages;
             ImageIndex = source.ImageIndex;
         }
 
@@ -192,6 +193,7 @@ namespace FenroMex
             URL = null;
             _Filename = null;
             _TempFilename = null;
+            _OriginalFilename = null;
             
             ResponseCode= 0;
             ContentType = null;
@@ -199,6 +201,7 @@ namespace FenroMex
             Ext = null;
             HideThumb = false;
             PageNo = 0;
+            TotalPages = 0;
             ImageIndex = -1;
         }
 

@@ -132,10 +132,11 @@ namespace FenroMex
                     // gets the control's handle; that handle is created here if it does not exist
                     // yet.
                     DLCallback urlCallback = new DLCallback(content, Control.Handle, _StopEvent);
-                    UrlMon.URLOpenStream(null, content.URL, 0, urlCallback);
                     // The download is written to the temporary file, which then becomes the
-                    // content's file.
-                    content.SetFilename(content.TempFilename);
+                    // content's file once the download has succeeded (not when it was cancelled or
+                    // failed).
+                    if (UrlMon.URLOpenStream(null, content.URL, 0, urlCallback) == (int)HResult.S_OK)
+                        content.SetFilename(content.TempFilename);
                 }
                 else
                 {

@@ -91,8 +91,9 @@ namespace FenroMex
         {
             if (disposing)
             {
+                // Stopped, not waited for (ContentProcessor.Dispose joins its thread): that thread may
+                // be handing a content to this UI thread, which would then wait on it for ever.
                 processor.Stop();
-                processor.Dispose();
                 LEADUtils.FreeCodecs();
             }
             base.Dispose(disposing);

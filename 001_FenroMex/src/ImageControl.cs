@@ -24,6 +24,9 @@ namespace FenroMex
     private List<ImageControlMagnifier> _MagnifierList = new List<ImageControlMagnifier>();
     private ModeEnum LastMode, mode;
     private Point _MousePoint;
+    // The pan cursors, loaded once from the embedded resources.
+    private Cursor _HandOpenCursor = new Cursor(typeof(ImageControl).Assembly.GetManifestResourceStream("FenroMex.HandOpenCursor.cur"));
+    private Cursor _HandGrabCursor = new Cursor(typeof(ImageControl).Assembly.GetManifestResourceStream("FenroMex.HandGrabCursor.cur"));
 
     private ImageViewer Viewer { get; set; }
 
@@ -95,7 +98,7 @@ namespace FenroMex
             Viewer.InteractiveMode = RasterViewerInteractiveMode.Pan;
             // Pan cursors are loaded from embedded resources; the grab cursor is shown while the
             // button is down and the open hand after release.
-            Viewer.Cursor = new Cursor(GetType().Assembly.GetManifestResourceStream("FenroMex.HandOpenCursor.cur"));
+            Viewer.Cursor = _HandOpenCursor;
             if (OnUpdateState != null) OnUpdateState();
             break;
 
@@ -167,7 +170,8 @@ namespace FenroMex
             else
               rasterFormat = RasterImageFormat.Jpeg;
           }
-          if (File.Exists(filename)) File.Delete(filename);
+          // A TIFF, which holds pages, is kept: the page is inserted among those already there.
+          if (File.Exists(filename) && rasterFormat != RasterImageFormat.Tif && rasterFormat != RasterImageFormat.CcittGroup4) File.Delete(filename);
           LEADUtils.Codecs.Save(Viewer.Image, filename, rasterFormat, Viewer.Image.BitsPerPixel, 1, 1, CurrentContent.PageNo, CodecsSavePageMode.Insert);
           if (OnUpdateContentInfo != null) OnUpdateContentInfo(CurrentContent);
         }
@@ -356,13 +360,13 @@ namespace FenroMex
 
     void Viewer_MouseUp( object sender, System.Windows.Forms.MouseEventArgs e )
     {
-      if (Mode == ModeEnum.Pan) Viewer.Cursor = new Cursor(GetType().Assembly.GetManifestResourceStream("FenroMex.HandOpenCursor.cur"));
+      if (Mode == ModeEnum.Pan) Viewer.Cursor = _HandOpenCursor;
       UpdateState();
     }
 
     void Viewer_MouseDown( object sender, System.Windows.Forms.MouseEventArgs e )
     {
-      if (Mode == ModeEnum.Pan) Viewer.Cursor = new Cursor(GetType().Assembly.GetManifestResourceStream("FenroMex.HandGrabCursor.cur"));
+      if (Mode == ModeEnum.Pan) Viewer.Cursor = _HandGrabCursor;
       if (Viewer.IsImageAvailable && (Viewer.FloaterImage != null))
       {
         Rectangle floaterRect = new Rectangle(Viewer.FloaterPosition.X, Viewer.FloaterPosition.Y, Viewer.FloaterImage.ImageWidth, Viewer.FloaterImage.ImageHeight);

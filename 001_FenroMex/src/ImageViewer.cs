@@ -175,9 +175,9 @@ namespace FenroMex
 			}
 			else
 			{
+				// Normal first, as above, so the step starts from the scale a fit mode shows.
+				ZoomMode = ZoomModeEnum.Normal;
 				newScale = (ScaleFactor * 1.1f);
-				// ZoomAndCenter leaves ZoomMode unchanged, so in a fit mode the mode and the scale
-				// can disagree.
 				ZoomAndCenter(this, newScale);
 				zoom = ScaleFactor;
 			}
@@ -207,6 +207,7 @@ namespace FenroMex
 			}
 			else
 			{
+				ZoomMode = ZoomModeEnum.Normal;
 				newScale = (ScaleFactor / 1.1f);
 				ZoomAndCenter(this, newScale);
 				zoom = ScaleFactor;

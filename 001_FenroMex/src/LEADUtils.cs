@@ -191,7 +191,8 @@ namespace FenroMex
 
             if (!string.IsNullOrEmpty(txt))
             {
-                e.Graphics.DrawString(txt, new Font(FontFamily.GenericSansSerif,20.0F), Brushes.Black, 50, pos + 20);
+                using (Font font = new Font(FontFamily.GenericSansSerif,20.0F))
+                    e.Graphics.DrawString(txt, font, Brushes.Black, 50, pos + 20);
             }
 
         }

@@ -286,6 +286,10 @@ namespace FenroMex
 						content = threadList[0];
 						threadList.RemoveAt(0);
 					}
+					// The thread clears its own reference under the lock, so an item added after this
+					// empty check starts a new thread.
+					else
+						thread1 = null;
 
 				}
 				if (content != null)
@@ -295,9 +299,6 @@ namespace FenroMex
 						ThumbsImage.CreateThumbBitmapLEAD(content, _ThumbSize, new ThumbsImage.OnNewThumbDelegate(NewThumb));
 				}
 			} while (content != null);
-			// The thread clears its own reference; an item added between the last empty check and
-			// this line waits until the next AddThumb.
-			thread1 = null;
 		}
 		/// <summary>
 		/// Adds the new thumb
@@ -312,14 +313,24 @@ namespace FenroMex
 		/// The bitmap.
 		/// </param>
 		/// <returns>
-		/// Always returns <b>true</b>
+		/// <b>true</b>, or <b>false</b> when the control is closed
 		/// </returns>
 		private bool NewThumb(Content content, Content newContent, Bitmap bmp)
 		{
 			// The image list is filled on the UI thread: Mono's ImageList mixes up indices when the
 			// generator thread adds while the UI thread reads it.
 			if (this.InvokeRequired)
-				return (bool)this.Invoke(new ThumbsImage.OnNewThumbDelegate(this.NewThumb), new object[] { content, newContent, bmp });
+			{
+				try
+				{
+					return (bool)this.Invoke(new ThumbsImage.OnNewThumbDelegate(this.NewThumb), new object[] { content, newContent, bmp });
+				}
+				catch (InvalidOperationException)
+				{
+					// the control is closed (its window is gone) while the generator still runs
+					return false;
+				}
+			}
 			if (newContent == null)
 			{
 				// A thumbnail may belong to the given content or to a new Content the generator

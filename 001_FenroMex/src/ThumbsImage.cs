@@ -65,6 +65,9 @@ namespace FenroMex
 
             System.Drawing.Pen pp = new System.Drawing.Pen(System.Drawing.Color.Black, 1.0F);
             g.DrawRectangle(pp, new System.Drawing.Rectangle(new System.Drawing.Point(), new System.Drawing.Size(size.Width - 1, size.Height - 1)));
+            pp.Dispose();
+            ss.Dispose();
+            g.Dispose();
         }
 
         public static System.Drawing.Bitmap CreateCorruptedBitmap(string filename, int pageNo, System.Drawing.Size size)
@@ -193,9 +196,10 @@ namespace FenroMex
             }
 
             Leadtools.RasterImage image = null;
+            Leadtools.Codecs.RasterCodecs c = null;
             try
             {
-                Leadtools.Codecs.RasterCodecs c = new Leadtools.Codecs.RasterCodecs();
+                c = new Leadtools.Codecs.RasterCodecs();
                 c.Options.Load.AllocateImage = true;
 
                 if (contentInfo.ContentTypeInfo == ContentTypeEnum.Image && content.ContentTypeInfo != ContentTypeEnum.UseParent)
@@ -223,9 +227,9 @@ namespace FenroMex
                     int iPdfPageNo = Math.Max(content.PageNo, 1);
                     using (PdfDocument doc = PdfDocumentExtensions.LoadUnicode(filename))
                     {
-                        using (PdfBitmap _bitmap = new PdfBitmap(150, 150, true)) {
-                            _bitmap.FillRect(0, 0, 150, 150, System.Drawing.Color.White);
-                            doc.Pages[iPdfPageNo - 1].Render(_bitmap, 0, 0, 150, 150, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
+                        using (PdfBitmap _bitmap = new PdfBitmap(size.Width, size.Height, true)) {
+                            _bitmap.FillRect(0, 0, size.Width, size.Height, System.Drawing.Color.White);
+                            doc.Pages[iPdfPageNo - 1].Render(_bitmap, 0, 0, size.Width, size.Height, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
                             result = new System.Drawing.Bitmap(_bitmap.Image);
                         }
                     }
@@ -258,6 +262,8 @@ namespace FenroMex
             {
                 if (image != null)
                     image.Dispose();
+                if (c != null)
+                    c.Dispose();
             }
 
             return result;

@@ -138,7 +138,7 @@ namespace FenroMex
                 // The first collision inserts "(1)" before the extension, and later ones bump the
                 // number. For example, "a.txt" becomes "a(1).txt" and then "a(2).txt".
                 if (i == 0)
-                    fileName = fileName.Replace(ext, "(" + (++i) + ")" + ext);
+                    fileName = fileName.Insert(fileName.Length - ext.Length, "(" + (++i) + ")");
                 else
                     fileName = fileName.Replace("(" + i + ")" + ext, "(" + (++i) + ")" + ext);
             }
@@ -272,6 +272,10 @@ namespace FenroMex
                 {
                     noAssociatedApp = true;
                 }
+            }
+            finally
+            {
+                p.Dispose();
             }
         }
         public static Random Rnd = new Random();

@@ -1,8 +1,10 @@
 // Stand-in for LEADTOOLS' codecs (namespace Leadtools.Codecs): load, save and page count of BMP,
-// JPEG (codec CMP), GIF, PNG and multi-page TIFF through System.Drawing; a PDF page loads rendered
+// JPEG (codec CMP), GIF, PNG and multi-page TIFF through System.Drawing (G4 pages and a page inserted
+// into an existing TIFF written through libtiff); a PDF page loads rendered
 // through the Pdfium.Net SDK's stand-in. Files are opened through managed streams only, so
 // MONO_IOMAP maps Windows-style paths.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -88,10 +90,17 @@ namespace Leadtools.Codecs
 
         /// <summary>
         /// Writes the image in the given format (CcittGroup4: a 1-bit TIFF with CCITT G4 compression).
-        /// Pages already in the file are not kept: the only caller deletes the file first.
+        /// A TIFF page saved in Insert mode into an existing TIFF goes in before page
+        /// firstSavePageNumber (after the last when there are fewer pages); else the file is written anew.
         /// </summary>
         public void Save(RasterImage image, string fileName, RasterImageFormat format, int bitsPerPixel, int firstPage, int lastPage, int firstSavePageNumber, CodecsSavePageMode pageMode)
         {
+            bool tiff = format == RasterImageFormat.Tif || format == RasterImageFormat.CcittGroup4;
+            if (tiff && pageMode == CodecsSavePageMode.Insert && File.Exists(fileName) && IsTiff(File.ReadAllBytes(fileName)))
+            {
+                InsertTiffPage(image.Bitmap, format == RasterImageFormat.CcittGroup4, fileName, firstSavePageNumber);
+                return;
+            }
             using (FileStream stream = File.Create(fileName))
             {
                 switch (format)
@@ -141,39 +150,81 @@ namespace Leadtools.Codecs
             return BitConverter.ToUInt16(item.Value, 0);
         }
 
-        // libgdiplus writes neither 1-bit nor CCITT TIFFs, so G4 pages go through libtiff (which
-        // libgdiplus itself reads TIFFs with), on a duplicate of the stream's file descriptor.
+        private static bool IsTiff(byte[] bytes)
+        {
+            string head = Encoding.ASCII.GetString(bytes, 0, Math.Min(4, bytes.Length));
+            return head == "II*\0" || head == "MM\0*";
+        }
+
+        /// <summary>
+        /// The file's pages are read and written again with the new one among them: G4 pages as G4,
+        /// the others as 24-bit RGB (LZW).
+        /// </summary>
+        private void InsertTiffPage(Bitmap page, bool g4, string fileName, int pageNumber)
+        {
+            List<RasterImage> pages = new List<RasterImage>();
+            using (CodecsImageInfo info = GetInformation(fileName, true))
+                for (int i = 1; i <= info.TotalPages; i++)
+                    pages.Add(Load(fileName, 0, CodecsLoadByteOrder.BgrOrGray, i, i));
+            pages.Insert(Math.Max(0, Math.Min(pageNumber - 1, pages.Count)), new RasterImage(page, g4 ? RasterImageFormat.CcittGroup4 : RasterImageFormat.Tif, 24));
+            using (FileStream stream = File.Create(fileName))
+            {
+                IntPtr tif = TIFFFdOpen(dup(stream.SafeFileHandle.DangerousGetHandle().ToInt32()), "pages", "w");
+                if (tif == IntPtr.Zero) throw new IOException("TIFFFdOpen");
+                for (int i = 0; i < pages.Count; i++)
+                {
+                    WritePage(tif, pages[i].Bitmap, pages[i].OriginalFormat == RasterImageFormat.CcittGroup4);
+                    // the last page's directory is written by TIFFClose
+                    if (i < pages.Count - 1) TIFFWriteDirectory(tif);
+                }
+                TIFFClose(tif);
+            }
+            foreach (RasterImage loaded in pages)
+                if (loaded.Bitmap != page) loaded.Dispose();
+        }
+
+        // libgdiplus writes neither 1-bit nor CCITT nor multi-page TIFFs, so those go through libtiff
+        // (which libgdiplus itself reads TIFFs with), on a duplicate of the stream's file descriptor.
         [DllImport("libc")] private static extern int dup(int fd);
         [DllImport("libtiff.so.6")] private static extern IntPtr TIFFFdOpen(int fd, string name, string mode);
         [DllImport("libtiff.so.6")] private static extern int TIFFSetField(IntPtr tif, uint tag, int value);
         [DllImport("libtiff.so.6")] private static extern int TIFFWriteScanline(IntPtr tif, byte[] buf, uint row, ushort sample);
+        [DllImport("libtiff.so.6")] private static extern int TIFFWriteDirectory(IntPtr tif);
         [DllImport("libtiff.so.6")] private static extern void TIFFClose(IntPtr tif);
 
         /// <summary>A 1-bit (dark pixels black, min-is-white) TIFF page with CCITT G4 compression.</summary>
         private static void SaveG4(Bitmap source, FileStream stream)
+        {
+            IntPtr tif = TIFFFdOpen(dup(stream.SafeFileHandle.DangerousGetHandle().ToInt32()), "G4", "w");
+            if (tif == IntPtr.Zero) throw new IOException("TIFFFdOpen");
+            WritePage(tif, source, true);
+            TIFFClose(tif);
+        }
+
+        /// <summary>One page into the open TIFF: 1-bit G4, else 24-bit RGB with LZW compression.</summary>
+        private static void WritePage(IntPtr tif, Bitmap source, bool g4)
         {
             int w = source.Width, h = source.Height;
             BitmapData data = source.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             byte[] argb = new byte[data.Stride * h];
             Marshal.Copy(data.Scan0, argb, 0, argb.Length);
             source.UnlockBits(data);
-            IntPtr tif = TIFFFdOpen(dup(stream.SafeFileHandle.DangerousGetHandle().ToInt32()), "G4", "w");
-            if (tif == IntPtr.Zero) throw new IOException("TIFFFdOpen");
-            // ImageWidth, ImageLength, BitsPerSample, SamplesPerPixel, Compression (4: G4), Photometric (0: min-is-white), RowsPerStrip
-            int[,] tags = { { 256, w }, { 257, h }, { 258, 1 }, { 277, 1 }, { 259, 4 }, { 262, 0 }, { 278, h } };
+            // ImageWidth, ImageLength, BitsPerSample, SamplesPerPixel, Compression (4: G4, 5: LZW), Photometric (0: min-is-white, 2: RGB), RowsPerStrip
+            int[,] tags = { { 256, w }, { 257, h }, { 258, g4 ? 1 : 8 }, { 277, g4 ? 1 : 3 }, { 259, g4 ? 4 : 5 }, { 262, g4 ? 0 : 2 }, { 278, h } };
             for (int i = 0; i < tags.GetLength(0); i++) TIFFSetField(tif, (uint)tags[i, 0], tags[i, 1]);
-            byte[] row = new byte[(w + 7) / 8];
+            byte[] row = new byte[g4 ? (w + 7) / 8 : w * 3];
             for (int y = 0; y < h; y++)
             {
                 Array.Clear(row, 0, row.Length);
                 for (int x = 0; x < w; x++)
                 {
                     int i = y * data.Stride + x * 4;
-                    if (argb[i] + argb[i + 1] + argb[i + 2] < 384) row[x / 8] |= (byte)(0x80 >> (x % 8));
+                    if (!g4)
+                        for (int c = 0; c < 3; c++) row[x * 3 + c] = argb[i + 2 - c];
+                    else if (argb[i] + argb[i + 1] + argb[i + 2] < 384) row[x / 8] |= (byte)(0x80 >> (x % 8));
                 }
                 TIFFWriteScanline(tif, row, (uint)y, 0);
             }
-            TIFFClose(tif);
         }
     }
 }

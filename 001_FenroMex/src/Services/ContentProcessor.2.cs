@@ -54,11 +54,16 @@ namespace FenroMex.Services
         {
             Stop();
 
-            new Thread(() => this.DoProcess(content))
+            // An earlier run, no longer the current thread, ends at its next stop check; the new one
+            // waits for it, so the two never share the downloader. The flag is cleared once a run.
+            Thread previous = this.thread;
+            this.thread = new Thread(() => { previous?.Join(); this.DoProcess(content); })
             {
                 IsBackground = true,
                 Priority = ThreadPriority.Normal
-            }.Start();
+            };
+            this._Stop = false;
+            this.thread.Start();
         }
 
         /******************************/
@@ -95,7 +100,6 @@ namespace FenroMex.Services
 
         private bool InternalProcess(Content content)
         {
-            this._Stop = false;
             bool stop = false;
 
             Log.Add("ContentProcessor.Process: BEGIN: " + content.URL);
@@ -974,8 +978,9 @@ namespace FenroMex.Services
                                                                                 }
                                                                             }
                                                                         }
-                                                                        catch
+                                                                        catch (Exception ex)
                                                                         {
+                                                                            Log.Add("ContentProcessor.Process: EXCEPTION: " + ex.ToString());
                                                                         }
                                                                     }
                                                                     #endregion this
@@ -1041,7 +1046,7 @@ namespace FenroMex.Services
 
                 this.downloader.OnDownloadFileHandler(content);
 
-                if (this._Stop)
+                if (this._Stop || this.thread != Thread.CurrentThread)
                 {
                     Log.Add("ContentProcessor.Process: END: STOP");
                     return true; //stop processing, we probably clicked elsewhere

@@ -47,9 +47,14 @@ namespace FenroMex.Services
         {
             Stop();
 
-            Thread processThread = new Thread(() => DoProcess(content));
+            // An earlier run, no longer the current thread, ends at its next stop check; the new one
+            // waits for it, so the two never share the downloader. The flag is cleared once a run.
+            Thread previous = thread;
+            Thread processThread = new Thread(() => { if (previous != null) previous.Join(); DoProcess(content); });
             processThread.IsBackground = true;
             processThread.Priority = ThreadPriority.Normal;
+            thread = processThread;
+            _Stop = false;
             processThread.Start();
         }
 
@@ -74,7 +79,6 @@ namespace FenroMex.Services
 
         private bool InternalProcess(Content content)
         {
-            _Stop = false;
             bool bRes = false;
 
             Log.Add("ContentProcessor.Process: BEGIN: " + content.URL);
@@ -767,6 +771,7 @@ namespace FenroMex.Services
                                                             }
                                                             catch (Exception ex)
                                                             {
+                                                                errorCode = uint.MaxValue;
                                                                 Log.Add("ContentProcessor.Process: EXCEPTION: " + ex.ToString());
                                                             }
                                                         }
@@ -815,7 +820,7 @@ namespace FenroMex.Services
                 downloader.OnDownloadFileHandler(content);
 
                 //prekini
-                if (_Stop)
+                if (_Stop || thread != Thread.CurrentThread)
                 {
                     Log.Add("ContentProcessor.Process: END: STOP");
                     return true;

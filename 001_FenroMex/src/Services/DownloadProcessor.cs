@@ -91,13 +91,13 @@ namespace FenroMex.Services
                 StringComparison.InvariantCultureIgnoreCase);
 
             // The extended filename* form takes precedence over plain filename=, and the value is
-            // taken to the end of the line with surrounding quotes trimmed.
+            // taken up to the next parameter with surrounding quotes trimmed.
             if (idx >= 0)
             {
                 // if we found filename* use it + unescape string
                 return Uri.UnescapeDataString(
-                    header.Substring(idx + "filename*=UTF-8''".Length)
-                    .Trim('\"'));
+                    header.Substring(idx + "filename*=UTF-8''".Length).Split(';')[0]
+                    .Trim().Trim('\"'));
             }
             
             // Reached only when no filename* form was found.
@@ -106,8 +106,9 @@ namespace FenroMex.Services
 
             if (idx >= 0)
             {
-                var fn = header.Substring(idx + "filename=".Length)
-                    .Trim('\"');
+                var fn = header.Substring(idx + "filename=".Length);
+                // A quoted value ends at its closing quote, a plain one at the next parameter.
+                fn = fn.StartsWith("\"") ? fn.Substring(1).Split('\"')[0] : fn.Split(';')[0].Trim();
 
 				// Turns the characters back into bytes in the system code page and decodes them as
 				// UTF-8, so a UTF-8 name that was read as code-page text comes out as the intended
