@@ -1,4 +1,4 @@
-// Stand-in for urlmon.dll's URLOpenStream (Windows URL monikers), built instead of src/UrlMon.cs on
+// Stand-in for urlmon.dll's URLOpenStream (Windows URL monikers), built instead of FenroMex/UrlMon.cs on
 // systems other than Windows. A managed GET through HttpWebRequest drives the caller's
 // IBindStatusCallback the way urlmon does: OnStartBinding, IHttpNegotiate.BeginningTransaction and
 // OnResponse (status code and raw response headers), OnProgress and OnDataAvailable with

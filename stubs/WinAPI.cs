@@ -1,4 +1,4 @@
-// Stand-in for the Windows CryptoAPI declarations (advapi32/crypt32) of src/WinAPI.cs, built on
+// Stand-in for the Windows CryptoAPI declarations (advapi32/crypt32) of FenroMex/WinAPI.cs, built on
 // systems other than Windows: the same public members, done in managed code for the DataCrypt
 // decryption of ContentProcessor.
 // - The user's "MY" store is a folder of .pfx files without password: the folder named by the
