@@ -446,8 +446,8 @@ namespace FenroMex
         if (Viewer.PhysicalViewRectangle.X > 0) point.X = Viewer.PhysicalViewRectangle.X;
         if (Viewer.PhysicalViewRectangle.Y > 0) point.Y = Viewer.PhysicalViewRectangle.Y;
         RasterRegionXForm xForm = new RasterRegionXForm();
-        xForm.XOffset = Viewer.ScrollPosition.X + (int)point.X;
-        xForm.YOffset = Viewer.ScrollPosition.Y + (int)point.Y;
+        xForm.XOffset = Viewer.ScrollPosition.X + point.X;
+        xForm.YOffset = Viewer.ScrollPosition.Y + point.Y;
         // Scale is passed as a fraction over 100; a factor of 0.5 gives 50/100, and precision
         // below 1% is truncated.
         xForm.XScalarNumerator = (int)(100 * Viewer.CurrentXScaleFactor);

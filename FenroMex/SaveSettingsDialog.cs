@@ -11,7 +11,7 @@ namespace FenroMex
     /// </summary>
     public class SaveSettingsDialog : Form
     {
-        private IContainer components = (IContainer)null;
+        private IContainer components = null;
         private System.Windows.Forms.Button buttonOK;
         private System.Windows.Forms.Button buttonCancel;
         protected System.Windows.Forms.GroupBox groupBoxRange;
@@ -28,7 +28,7 @@ namespace FenroMex
             this.InitializeComponent();
             // The caption key is built from the name of the options value, so renaming a
             // SaveSettingsDialogOptions member changes which caption is looked up.
-            this.Text = parent.GetLanguageValue(string.Format("lblSaveDialogCaption_{0}", (object)options));
+            this.Text = parent.GetLanguageValue(string.Format("lblSaveDialogCaption_{0}", options));
             this.groupBoxRange.Text = parent.GetLanguageValue("gbRange");
             this.groupBoxSaveAs.Text = parent.GetLanguageValue("gbSaveAs");
             this.radioButtonRangeAllFiles.Text = parent.GetLanguageValue("rbRangeAllFiles");
@@ -130,8 +130,8 @@ namespace FenroMex
             this.buttonCancel.TabIndex = 2;
             this.buttonCancel.Text = "Prekliči";
             this.buttonCancel.UseVisualStyleBackColor = true;
-            this.groupBoxRange.Controls.Add((Control)this.radioButtonRangeSelectedFiles);
-            this.groupBoxRange.Controls.Add((Control)this.radioButtonRangeAllFiles);
+            this.groupBoxRange.Controls.Add(this.radioButtonRangeSelectedFiles);
+            this.groupBoxRange.Controls.Add(this.radioButtonRangeAllFiles);
             this.groupBoxRange.Dock = System.Windows.Forms.DockStyle.Top;
             this.groupBoxRange.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.groupBoxRange.Location = new System.Drawing.Point(0, 0);
@@ -156,9 +156,9 @@ namespace FenroMex
             this.radioButtonRangeAllFiles.TabStop = true;
             this.radioButtonRangeAllFiles.Text = "Vse datoteke";
             this.radioButtonRangeAllFiles.UseVisualStyleBackColor = true;
-            this.groupBoxSaveAs.Controls.Add((Control)this.radioButtonSendAsDefault);
-            this.groupBoxSaveAs.Controls.Add((Control)this.radioButtonSendAsZip);
-            this.groupBoxSaveAs.Controls.Add((Control)this.radioButtonSendAsCab);
+            this.groupBoxSaveAs.Controls.Add(this.radioButtonSendAsDefault);
+            this.groupBoxSaveAs.Controls.Add(this.radioButtonSendAsZip);
+            this.groupBoxSaveAs.Controls.Add(this.radioButtonSendAsCab);
             this.groupBoxSaveAs.Dock = System.Windows.Forms.DockStyle.Top;
             this.groupBoxSaveAs.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.groupBoxSaveAs.Location = new System.Drawing.Point(0, 80);
@@ -192,12 +192,12 @@ namespace FenroMex
             this.radioButtonSendAsCab.UseVisualStyleBackColor = true;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6f, 13f);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.CancelButton = (IButtonControl)this.buttonCancel;
+            this.CancelButton = this.buttonCancel;
             this.ClientSize = new System.Drawing.Size(374, 224);
-            this.Controls.Add((Control)this.groupBoxSaveAs);
-            this.Controls.Add((Control)this.groupBoxRange);
-            this.Controls.Add((Control)this.buttonCancel);
-            this.Controls.Add((Control)this.buttonOK);
+            this.Controls.Add(this.groupBoxSaveAs);
+            this.Controls.Add(this.groupBoxRange);
+            this.Controls.Add(this.buttonCancel);
+            this.Controls.Add(this.buttonOK);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "SaveSettingsDialog";

@@ -528,7 +528,7 @@ namespace FenroMex
 			{
 				// The most recently added selected index becomes the current thumb.
 				_SelectedThumbIdx = listBox1_selection.Last();//take the last value of the list
-				_SelectedThumb = (Content)_ThumbList[_SelectedThumbIdx];
+				_SelectedThumb = _ThumbList[_SelectedThumbIdx];
 			}
 
 			else
