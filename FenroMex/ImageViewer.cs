@@ -106,7 +106,6 @@ namespace FenroMex
 					// Outside Normal mode the assigned value is discarded and Zoom reports the
 					// scale the viewer actually uses.
 					zoom = CurrentXScaleFactor;
-					double zoomYRatio = CurrentYScaleFactor;
 				}
 			}
 		}
@@ -131,7 +130,6 @@ namespace FenroMex
 						// Entering Normal keeps the scale the fit mode last produced, so switching
 						// modes does not visibly jump.
 						zoom = CurrentXScaleFactor;
-						double zoomYRatio = CurrentYScaleFactor;
 						SizeMode = RasterPaintSizeMode.None;
 						ScaleFactor = zoom;
 						break;

@@ -75,9 +75,7 @@ namespace FenroMex.Services
 
             // The extension and kind are derived from the final name together with the declared
             // type.
-            ContentTypeEnum ContentTypeInfo = ContentAnalyzer.GetContentTypeInfo(filename, content.ContentType, out string ext);
-
-            content.ContentTypeInfo = ContentTypeInfo;
+            content.ContentTypeInfo = ContentAnalyzer.GetContentTypeInfo(filename, content.ContentType, out string ext);
             content.Ext = ext;
         }
 
