@@ -632,8 +632,8 @@ namespace FenroMex.Services
                                                                 uint sessionKeyLength = br.ReadUInt32();
                                                                 var sessionKey = br.ReadBytes((int)sessionKeyLength);
 
-                                                                uint validityTo = br.ReadUInt32();
-                                                                byte[] signature = br.ReadBytes((int)validityTo);
+                                                                uint signatureLength = br.ReadUInt32();
+                                                                byte[] signature = br.ReadBytes((int)signatureLength);
 
                                                                 uint clientCertLength = br.ReadUInt32();
                                                                 byte[] clientCert = br.ReadBytes((int)clientCertLength);
@@ -699,12 +699,12 @@ namespace FenroMex.Services
                                                                             switch (phKeySpec)
                                                                             {
 #pragma warning disable CA1806 // Do not ignore method results
-                                                                                case 1:
+                                                                                case WinAPI.AT_KEYEXCHANGE:
                                                                                     // Use AT_KEYEXCHANGE.
                                                                                     WinAPI.CryptSetProvParam(hCryptProv, 32, null, 0);
                                                                                     break;
 
-                                                                                case 2:
+                                                                                case WinAPI.AT_SIGNATURE:
                                                                                     // Use AT_SIGNATURE.
                                                                                     WinAPI.CryptSetProvParam(hCryptProv, 33, null, 0);
                                                                                     break;
@@ -712,7 +712,7 @@ namespace FenroMex.Services
                                                                             }
 
                                                                             /// 2. acquire the user's key to the session key using handle
-                                                                            if (!WinAPI.CryptGetUserKey(hCryptProv, 1 /*AT_KEYEXCHANGE*/, ref hUserKey))
+                                                                            if (!WinAPI.CryptGetUserKey(hCryptProv, WinAPI.AT_KEYEXCHANGE, ref hUserKey))
                                                                             {
                                                                                 r = (uint)
                                                                                         Marshal.GetLastWin32Error();
@@ -803,9 +803,9 @@ namespace FenroMex.Services
                                                                     }
                                                                     else
                                                                     {
-                                                                        provType = 24; // PROV_RSA_AES
+                                                                        provType = WinAPI.PROV_RSA_AES;
                                                                         container = null;
-                                                                        aiKeyAlg = 0x6610; // CALG_AES_256
+                                                                        aiKeyAlg = WinAPI.CALG_AES_256;
                                                                         keyLength = 32;
                                                                     }
 
@@ -822,7 +822,7 @@ namespace FenroMex.Services
                                                                             /// NTE_BAD_KEYSET
                                                                             if (!WinAPI.CryptAcquireContext(ref hCryptProv, null, container,
                                                                                             provType,
-                                                                                            8 /* CRYPT_NEWKEYSET */
+                                                                                            WinAPI.CRYPT_NEWKEYSET
                                                                                             ))
                                                                             {
                                                                                 r = (uint)
@@ -905,7 +905,7 @@ namespace FenroMex.Services
                                                                             byte[] importedSessionKey = new byte[sessionKey.Length - keyLength];
                                                                             Array.Copy(sessionKey, (int)keyLength, importedSessionKey, 0, importedSessionKey.Length);
                                                                             gch5 = GCHandle.Alloc(importedSessionKey, GCHandleType.Pinned);
-                                                                            if (!WinAPI.CryptSetKeyParam(hAlgSig, 0x00000001, gch5.AddrOfPinnedObject(), 0))
+                                                                            if (!WinAPI.CryptSetKeyParam(hAlgSig, WinAPI.KP_IV, gch5.AddrOfPinnedObject(), 0))
                                                                             {
                                                                                 gch5.Free();
                                                                                 r = (uint)
