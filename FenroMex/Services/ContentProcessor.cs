@@ -480,9 +480,9 @@ namespace FenroMex.Services
                                                     IntPtr certCtx = IntPtr.Zero;
                                                     IntPtr keyHandle = IntPtr.Zero;
                                                     IntPtr cryptProv = IntPtr.Zero;
-                                                    bool thumbEx = false;
-                                                    bool releaseContext = false;
-                                                    bool callDecrypt = false;
+                                                    bool isReleaseContext = false;
+                                                    bool isOkToDecrypt = false;
+                                                    bool isFinal = false;
 
                                                     DateTime fileDate = DateTime.FromFileTime(reader.ReadInt64());
                                                     uint thumbSz = reader.ReadUInt32();
@@ -535,7 +535,7 @@ namespace FenroMex.Services
                                                         else
                                                         {
                                                             uint provKeySpec = 0;
-                                                            if (!WinAPI.CryptAcquireCertificatePrivateKey(certCtx, 0, IntPtr.Zero, ref cryptProv, ref provKeySpec, ref thumbEx))
+                                                            if (!WinAPI.CryptAcquireCertificatePrivateKey(certCtx, 0, IntPtr.Zero, ref cryptProv, ref provKeySpec, ref isReleaseContext))
                                                             {
                                                                 errorCode = (uint)Marshal.GetLastWin32Error();
                                                                 Log.Add(string.Format("ContentProcessor.Process: CryptAcquireCertificatePrivateKey FAILED: Error=0x{0:X8} ({0}), File={1}", errorCode, content.Filename));
@@ -558,13 +558,13 @@ namespace FenroMex.Services
                                                                 }
                                                                 else
                                                                 {
-                                                                    callDecrypt = true;
+                                                                    isFinal = true;
                                                                     uint encKeyLength = keyLength;
                                                                     GCHandle hEncKey = new GCHandle();
                                                                     try
                                                                     {
                                                                         hEncKey = GCHandle.Alloc(encryptedKey, GCHandleType.Pinned);
-                                                                        if (!WinAPI.CryptDecrypt(keyHandle, IntPtr.Zero, callDecrypt, 0, hEncKey.AddrOfPinnedObject(), ref encKeyLength))
+                                                                        if (!WinAPI.CryptDecrypt(keyHandle, IntPtr.Zero, isFinal, 0, hEncKey.AddrOfPinnedObject(), ref encKeyLength))
                                                                         {
                                                                             if (hEncKey.IsAllocated) hEncKey.Free();
 
@@ -574,7 +574,7 @@ namespace FenroMex.Services
                                                                         else
                                                                         {
                                                                             //nobene grese do konca
-                                                                            releaseContext = true;
+                                                                            isOkToDecrypt = true;
                                                                         }
                                                                     }
                                                                     finally
@@ -592,7 +592,7 @@ namespace FenroMex.Services
                                                         keyHandle = IntPtr.Zero;
                                                     }
 
-                                                    if (cryptProv != IntPtr.Zero && thumbEx)
+                                                    if (cryptProv != IntPtr.Zero && isReleaseContext)
                                                     {
                                                         WinAPI.CryptReleaseContext(cryptProv, 0);
                                                         cryptProv = IntPtr.Zero;
@@ -609,7 +609,7 @@ namespace FenroMex.Services
                                                         hStore = IntPtr.Zero;
                                                     }
 
-                                                    if (releaseContext)
+                                                    if (isOkToDecrypt)
                                                     {
                                                         //prosto
                                                         cryptProv = IntPtr.Zero;
@@ -708,26 +708,26 @@ namespace FenroMex.Services
 
                                                         if (!failed)
                                                         {
-                                                            GCHandle hKeyLen = new GCHandle();
+                                                            GCHandle hIV = new GCHandle();
                                                             try
                                                             {
-                                                                byte[] keyLenBlob = new byte[encryptedKey.Length - extKeyLength];
-                                                                Array.Copy(encryptedKey, (int)extKeyLength, keyLenBlob, 0, keyLenBlob.Length);
+                                                                byte[] ivBlob = new byte[encryptedKey.Length - extKeyLength];
+                                                                Array.Copy(encryptedKey, (int)extKeyLength, ivBlob, 0, ivBlob.Length);
 
-                                                                hKeyLen = GCHandle.Alloc(keyLenBlob, GCHandleType.Pinned);
+                                                                hIV = GCHandle.Alloc(ivBlob, GCHandleType.Pinned);
 
-                                                                if (!WinAPI.CryptSetKeyParam(keyHandle, WinAPI.KP_IV, hKeyLen.AddrOfPinnedObject(), 0))
+                                                                if (!WinAPI.CryptSetKeyParam(keyHandle, WinAPI.KP_IV, hIV.AddrOfPinnedObject(), 0))
                                                                 {
                                                                     errorCode = (uint)Marshal.GetLastWin32Error();
                                                                     Log.Add(string.Format("ContentProcessor.Process: CryptSetKeyParam FAILED: Error=0x{0:X8} ({0}), File={1}", errorCode, content.Filename));
 
-                                                                    if (hKeyLen.IsAllocated) hKeyLen.Free();
+                                                                    if (hIV.IsAllocated) hIV.Free();
                                                                     failed = true;
                                                                 }
                                                             }
                                                             finally
                                                             {
-                                                                if (hKeyLen.IsAllocated) hKeyLen.Free();
+                                                                if (hIV.IsAllocated) hIV.Free();
                                                             }
                                                         }
 
@@ -738,7 +738,7 @@ namespace FenroMex.Services
                                                                 decryptedFilename = Utils.GetTempFile(content.Ext);
                                                                 using (FileStream wr = new FileStream(decryptedFilename, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
                                                                 {
-                                                                    callDecrypt = false;
+                                                                    isFinal = false;
                                                                     errorCode = 0;
                                                                     int bufLen = 4096;
                                                                     byte[] bufIO = new byte[bufLen];
@@ -747,14 +747,14 @@ namespace FenroMex.Services
                                                                     {
                                                                         uint dataLength = (uint)fs.Read(bufIO, 0, bufLen);
                                                                         pos += (int)dataLength;
-                                                                        callDecrypt = pos >= fs.Length;
+                                                                        isFinal = pos >= fs.Length;
                                                                         GCHandle hbufIO = GCHandle.Alloc(bufIO, GCHandleType.Pinned);
                                                                         try
                                                                         {
-                                                                            if (!WinAPI.CryptDecrypt(keyHandle, IntPtr.Zero, callDecrypt, 0, hbufIO.AddrOfPinnedObject(), ref dataLength))
+                                                                            if (!WinAPI.CryptDecrypt(keyHandle, IntPtr.Zero, isFinal, 0, hbufIO.AddrOfPinnedObject(), ref dataLength))
                                                                             {
                                                                                 errorCode = (uint)Marshal.GetLastWin32Error();
-                                                                                Log.Add(string.Format("ContentProcessor.Process: CryptDecrypt FAILED: Error=0x{0:X8} ({0}), File={1}, Position={2}, Length={3}, EOF={4}", errorCode, content.Filename, fs.Position, fs.Length, callDecrypt));
+                                                                                Log.Add(string.Format("ContentProcessor.Process: CryptDecrypt FAILED: Error=0x{0:X8} ({0}), File={1}, Position={2}, Length={3}, EOF={4}", errorCode, content.Filename, fs.Position, fs.Length, isFinal));
                                                                                 if (hbufIO.IsAllocated) hbufIO.Free();
                                                                                 break;
                                                                             }
@@ -765,7 +765,7 @@ namespace FenroMex.Services
                                                                         }
                                                                         wr.Write(bufIO, 0, (int)dataLength);
 
-                                                                    } while (!callDecrypt);
+                                                                    } while (!isFinal);
                                                                     wr.Close();
                                                                 }
                                                             }
