@@ -23,7 +23,7 @@ namespace FenroMex
 		/// Set while the generator thread runs and cleared by the thread itself when its queue is
 		/// empty.
 		/// </summary>
-		private Thread thread1;
+		private Thread generatorThread;
 		private Content _SelectedThumb;
 		private ImageList _ImageList = new ImageList();
 		private List<Content> _ThumbList = new List<Content>();
@@ -36,7 +36,7 @@ namespace FenroMex
 		private int virtualStartIndex = -1;
 		private int virtualEndIndex = -1;
 		private int _SelectedThumbIdx = -1;
-		private List<int> listBox1_selection = new List<int>();
+		private List<int> selectionOrder = new List<int>();
 		private static Size _ThumbSize = new Size(100, 140);
 
 		/// <summary>
@@ -151,7 +151,7 @@ namespace FenroMex
 				threadList.Clear();
 			}
 			this._SelectedThumbIdx = -1;
-			this.listBox1_selection.Clear();
+			this.selectionOrder.Clear();
 			this._SelectedThumb = null;
 			Bitmap emptyBmp;
 
@@ -253,14 +253,14 @@ namespace FenroMex
 		/// </summary>
 		private void StartThread()
 		{
-			if (thread1 != null)
+			if (generatorThread != null)
 				return;
 			// Only one generator thread exists at a time; later AddThumb calls just extend the
 			// queue it is draining.
-			thread1 = new Thread(new ParameterizedThreadStart(this.GetThumbImages));
-			thread1.IsBackground = true;
-			thread1.Priority = ThreadPriority.BelowNormal;
-			thread1.Start();
+			generatorThread = new Thread(new ParameterizedThreadStart(this.GetThumbImages));
+			generatorThread.IsBackground = true;
+			generatorThread.Priority = ThreadPriority.BelowNormal;
+			generatorThread.Start();
 		}
 		/// <summary>
 		/// Generates the thumbnails in a separate thread.
@@ -289,7 +289,7 @@ namespace FenroMex
 					// The thread clears its own reference under the lock, so an item added after this
 					// empty check starts a new thread.
 					else
-						thread1 = null;
+						generatorThread = null;
 
 				}
 				if (content != null)
@@ -524,10 +524,10 @@ namespace FenroMex
 					selection.Remove(s);
 				}
 			}
-			if(listBox1_selection.Count > 0)
+			if(selectionOrder.Count > 0)
 			{
 				// The most recently added selected index becomes the current thumb.
-				_SelectedThumbIdx = listBox1_selection.Last();//take the last value of the list
+				_SelectedThumbIdx = selectionOrder.Last();//take the last value of the list
 				_SelectedThumb = _ThumbList[_SelectedThumbIdx];
 			}
 
@@ -545,12 +545,12 @@ namespace FenroMex
 
 		private void Thumbs_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			TrackSelectionChange((ListView)sender, listBox1_selection);
+			TrackSelectionChange((ListView)sender, selectionOrder);
 		}
 
 		private void Thumbs_VirtualItemsSelectionRangeChanged(object sender, ListViewVirtualItemsSelectionRangeChangedEventArgs e)
 		{
-			TrackSelectionChange((ListView)sender, listBox1_selection);
+			TrackSelectionChange((ListView)sender, selectionOrder);
 		}
 
 

@@ -44,7 +44,7 @@ namespace FenroMex
         [DllImport("gdi32.dll")]
         public static extern IntPtr DeleteDC(IntPtr hDc);
         [DllImport("gdi32.dll")]
-        public static extern IntPtr DeleteObject(IntPtr hDc);
+        public static extern IntPtr DeleteObject(IntPtr hObject);
 
         public static System.Drawing.Bitmap CreateEmptyBitmap(System.Drawing.Size size)
         {
@@ -227,10 +227,10 @@ namespace FenroMex
                     int iPdfPageNo = Math.Max(content.PageNo, 1);
                     using (PdfDocument doc = PdfDocumentExtensions.LoadUnicode(filename))
                     {
-                        using (PdfBitmap _bitmap = new PdfBitmap(size.Width, size.Height, true)) {
-                            _bitmap.FillRect(0, 0, size.Width, size.Height, System.Drawing.Color.White);
-                            doc.Pages[iPdfPageNo - 1].Render(_bitmap, 0, 0, size.Width, size.Height, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
-                            result = new System.Drawing.Bitmap(_bitmap.Image);
+                        using (PdfBitmap bitmap = new PdfBitmap(size.Width, size.Height, true)) {
+                            bitmap.FillRect(0, 0, size.Width, size.Height, System.Drawing.Color.White);
+                            doc.Pages[iPdfPageNo - 1].Render(bitmap, 0, 0, size.Width, size.Height, PageRotate.Normal, RenderFlags.FPDF_ANNOT);
+                            result = new System.Drawing.Bitmap(bitmap.Image);
                         }
                     }
 
@@ -337,13 +337,13 @@ namespace FenroMex
             graph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
 
             IntPtr ptr = rasterImage.ToHBitmap();
-            System.Drawing.Image imgdRaw = System.Drawing.Image.FromHbitmap(ptr);
+            System.Drawing.Image gdiImage = System.Drawing.Image.FromHbitmap(ptr);
 
-            graph.DrawImage(imgdRaw, new Rectangle(new Point(X, Y), new Size(szWidth, szHeight)));
+            graph.DrawImage(gdiImage, new Rectangle(new Point(X, Y), new Size(szWidth, szHeight)));
 
             DeleteObject(ptr);
-            imgdRaw.Dispose();
-            imgdRaw = null;
+            gdiImage.Dispose();
+            gdiImage = null;
             graph.Dispose();
 
             rasterImage.Dispose();

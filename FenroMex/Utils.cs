@@ -45,7 +45,7 @@ namespace FenroMex
         }
         public static void HighlightText(RichTextBox myRtb, string word)
         {
-            int s_start = myRtb.SelectionStart, startIndex = 0, index;
+            int selectionStart = myRtb.SelectionStart, startIndex = 0, index;
 
             myRtb.SuspendLayout();
 
@@ -65,7 +65,7 @@ namespace FenroMex
             }
             // The caret goes back to where it was, and the empty selection is reset to black on
             // white so text typed there is not highlighted.
-            myRtb.SelectionStart = s_start;
+            myRtb.SelectionStart = selectionStart;
             myRtb.SelectionLength = 0;
             myRtb.SelectionColor = System.Drawing.Color.Black;
             myRtb.SelectionBackColor = System.Drawing.Color.White;
