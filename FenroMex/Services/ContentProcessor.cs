@@ -241,25 +241,25 @@ namespace FenroMex.Services
                                     XmlNode node = xmlDoc.SelectSingleNode("/child::processing-instruction(\"xml-stylesheet\")");
                                     if (node != null)
                                     {
-                                        string sH = node.Value;
-                                        if (sH.IndexOf("href=") >= 0)
+                                        string href = node.Value;
+                                        if (href.IndexOf("href=") >= 0)
                                         {
-                                            sH = ((XmlElement)(xmlDoc.ReadNode(XmlReader.Create(new StringReader("<pi " + node.Value + "/>"))))).GetAttribute("href");
+                                            href = ((XmlElement)(xmlDoc.ReadNode(XmlReader.Create(new StringReader("<pi " + node.Value + "/>"))))).GetAttribute("href");
 
-                                            bool embeddedTransformation = sH.StartsWith("#");
-                                            if (embeddedTransformation) sH = sH.TrimStart('#');
+                                            bool embeddedTransformation = href.StartsWith("#");
+                                            if (embeddedTransformation) href = href.TrimStart('#');
 
-                                            if (!string.IsNullOrEmpty(sH))
+                                            if (!string.IsNullOrEmpty(href))
                                             {
                                                 if (!embeddedTransformation)
                                                 {
                                                     //url
-                                                    if (sH.StartsWith("http"))
+                                                    if (href.StartsWith("http"))
                                                     {
                                                         try
                                                         {
                                                             XslCompiledTransform xslDoc = new XslCompiledTransform();
-                                                            xslDoc.Load(sH);
+                                                            xslDoc.Load(href);
 
                                                             string tempFilename = Utils.GetTempFile(".htm");
                                                             using (FileStream writer = new FileStream(tempFilename, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
@@ -287,7 +287,7 @@ namespace FenroMex.Services
                                                         if (xmlNode != null && xmlNode.Name.Equals("xsl:stylesheet", StringComparison.InvariantCultureIgnoreCase))
                                                         {
                                                             node = xmlNode.Attributes.GetNamedItem("id");
-                                                            if (node != null && node.Value.Equals(sH, StringComparison.InvariantCultureIgnoreCase))
+                                                            if (node != null && node.Value.Equals(href, StringComparison.InvariantCultureIgnoreCase))
                                                             {
                                                                 xmlNode.Attributes.RemoveNamedItem("id");
                                                                 xmlNode.Attributes.RemoveNamedItem("Id");
